@@ -34,10 +34,11 @@ mkdir -p "$TOKDIR/TOK_OBJ"
 chgrp -R pkcs11 "$TOKDIR" && chmod -R g+rwX "$TOKDIR"
 pkcsslotd
 
-# A wiped token has the default SO PIN 87654321: initialise, set the SO PIN, then the user PIN.
+# A wiped token has opencryptoki's default SO PIN 87654321 (which C_SetPIN will not set again, so no -P):
+# initialise it with a label, then set the user PIN.
 echo "SelleMex" | pkcsconf -c $SLOT -I -S $SO_PIN >/dev/null
-pkcsconf -c $SLOT -P -S $SO_PIN -n $SO_PIN >/dev/null
 pkcsconf -c $SLOT -u -S $SO_PIN -n $USER_PIN >/dev/null
 
-pkcsconf -c $SLOT -t | grep -q "CKF_USER_PIN_INITIALIZED" || { echo "token.sh: token not initialised" >&2; exit 1; }
+# pkcsconf exits 0 on errors: check the token flags instead.
+pkcsconf -c $SLOT -t | grep -q "|USER_PIN_INITIALIZED|.*|TOKEN_INITIALIZED|" || { echo "token.sh: token not initialised" >&2; exit 1; }
 pkcsconf -s | grep -q "$READER" || { echo "token.sh: slot $SLOT description not set" >&2; exit 1; }

@@ -17,6 +17,7 @@ namespace HSWinSCard
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private const string PcscLib = "libpcsclite.so.1";
         private const int MaxAtrSize = 33;
+        private const string PnPNotification = @"\\?PnP?\Notification";
 
         /// <summary>Native SCARD_READERSTATE of pcsc-lite.</summary>
         [StructLayout(LayoutKind.Sequential)]
@@ -97,6 +98,9 @@ namespace HSWinSCard
 
         /// <summary>
         /// Waits for a state change; dwEventState, cbAtr and rgbAtr of each entry are written back.
+        /// The PnP notification entry gets the reader count in the upper 16 bits of its event state and
+        /// reports CHANGED at once when the count differs from the one in its current state (as on
+        /// Windows; pcsc-lite itself only reports changes that happen during the wait).
         /// </summary>
         public static SCardFunctionReturnCodes SCardGetStatusChange(IntPtr hContext, uint dwTimeout, SCARD_READERSTATE[] rgReaderStates, uint cReaders)
         {
@@ -104,6 +108,56 @@ namespace HSWinSCard
             {
                 return SCardFunctionReturnCodes.SCARD_E_INVALID_PARAMETER;
             }
+
+            var pnp = Array.FindIndex(rgReaderStates, 0, (int)cReaders, r => r.szReader == PnPNotification);
+            var pnpChanged = false;
+            var readerCount = 0u;
+            if (pnp >= 0)
+            {
+                var listRc = CountReaders(hContext, out readerCount);
+                if (listRc != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
+                {
+                    return listRc;
+                }
+                pnpChanged = (rgReaderStates[pnp].dwCurrentState >> 16) != readerCount;
+                if (pnpChanged)
+                {
+                    dwTimeout = 0;
+                }
+            }
+
+            var rc = GetStatusChangeNative(hContext, dwTimeout, rgReaderStates, cReaders);
+
+            if (pnp >= 0)
+            {
+                var eventState = rgReaderStates[pnp].dwEventState;
+                if (!pnpChanged && rc == SCardFunctionReturnCodes.SCARD_S_SUCCESS && (eventState & (uint)SCardState.SCARD_STATE_CHANGED) != 0)
+                {
+                    rc = CountReaders(hContext, out readerCount);
+                    pnpChanged = rc == SCardFunctionReturnCodes.SCARD_S_SUCCESS;
+                }
+                if (pnpChanged)
+                {
+                    rgReaderStates[pnp].dwEventState = (readerCount << 16) | (uint)SCardState.SCARD_STATE_CHANGED;
+                    rc = rc == SCardFunctionReturnCodes.SCARD_E_TIMEOUT ? SCardFunctionReturnCodes.SCARD_S_SUCCESS : rc;
+                }
+                else
+                {
+                    rgReaderStates[pnp].dwEventState = (rgReaderStates[pnp].dwCurrentState & 0xFFFF0000) | (eventState & 0xFFFF);
+                }
+            }
+            return rc;
+        }
+
+        private static SCardFunctionReturnCodes CountReaders(IntPtr hContext, out uint count)
+        {
+            var rc = SCardListReaders(hContext, out var names);
+            count = (uint)names.Count;
+            return rc;
+        }
+
+        private static SCardFunctionReturnCodes GetStatusChangeNative(IntPtr hContext, uint dwTimeout, SCARD_READERSTATE[] rgReaderStates, uint cReaders)
+        {
 
             var size = Marshal.SizeOf<NativeReaderState>();
             var buffer = Marshal.AllocHGlobal(size * (int)Math.Max(cReaders, 1));
