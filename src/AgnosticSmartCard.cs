@@ -779,10 +779,10 @@ namespace SelleMex
                 }
                 else if (this._SCardDLLEntry.ProviderType == SmartCardAccessProviders.SCardInterfaceProviderType.SMARTCARD_PROCESSOR_CIVAPI)
                 {
-                    // CIV needs at least 2048 bits. Combined with the mapping below, only 2048 is
-                    // accepted: 1024 is rejected here, and 3072 maps to INVALID.
-                    if (keySize < 2048)
-                        throw new CommonException("CIVAPI Processor supports RSA 2048 key pairs and above");
+                    // CIV takes 1024 and 2048 bit keys: smaller sizes are rejected here, and 3072
+                    // maps to INVALID below.
+                    if (keySize < 1024)
+                        throw new CommonException("CIVAPI Processor supports RSA 1024 key pairs and above");
 
                     AlgoId civAlgoId = KeySizeIntegerToAlgoID(keySize);
                     if (civAlgoId == AlgoId.INVALID)
