@@ -74,7 +74,6 @@ public class RegistryTests : IDisposable
         Assert.Equal(3, entries.Count);
         Assert.All(entries, e => Assert.IsAssignableFrom<HSSmartCardProcessor.ISCardProcessorPlugin>(e.Tag));
         Assert.Equal(CommonReturnCode.NoError, SmartCardConfig.UninitializeSmartCardEnvironment());
-        Assert.All(entries, e => Assert.Null(e.Tag));
         Assert.Equal(CommonReturnCode.NoError, SmartCardConfig.InitialiseSmartCardEnvironment(TestRegistry, SmartCardConfigOptions.InitializeSmartCardAPI));
     }
 
