@@ -117,7 +117,8 @@ namespace HSPKCS11Utils
                 if (wrapper.C_GetSlotInfo(slot, out CK_SLOT_INFO slotInfo) != PKCS11ReturnCode.CKR_OK ||
                     (slotInfo.Flags & CKF.CKF_TOKEN_PRESENT) == 0)
                     continue;
-                string description = ConvertUtils.BytesToUtf8String(slotInfo.SlotDescription).Trim();
+                string description = FixedText(slotInfo.SlotDescription);
+                logger.Debug("PKCS#11 slot " + slot + ": '" + description + "'");
                 if (description != readerName.Trim())
                     continue;
 
@@ -147,14 +148,20 @@ namespace HSPKCS11Utils
                 outToken = new P11TokenDetails()
                 {
                     slotID = slotID,
-                    label = ConvertUtils.BytesToUtf8String(info.Label).Trim(),
-                    manufacturerID = ConvertUtils.BytesToUtf8String(info.ManufacturerId).Trim(),
-                    model = ConvertUtils.BytesToUtf8String(info.Model).Trim(),
-                    serialNumber = ConvertUtils.BytesToUtf8String(info.SerialNumber).Trim(),
+                    label = FixedText(info.Label),
+                    manufacturerID = FixedText(info.ManufacturerId),
+                    model = FixedText(info.Model),
+                    serialNumber = FixedText(info.SerialNumber),
                     flags = info.Flags
                 };
             }
             return rv;
+        }
+
+        /// <summary>A fixed-length PKCS#11 text field without its padding (blanks, or NULs as opencryptoki pads).</summary>
+        private static string FixedText(byte[] field)
+        {
+            return ConvertUtils.BytesToUtf8String(field).Trim(' ', '\0');
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Text;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.LowLevelAPI80;
@@ -16,6 +17,23 @@ namespace HSPKCS11Wrapper
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private Pkcs11Library _library;
+
+        /// <summary>
+        /// Pkcs11Interop imports dlopen from "libdl"; glibc 2.34+ ships only libdl.so.2, so map the name
+        /// (the fix the Pkcs11Interop maintainer documents).
+        /// </summary>
+        static PKCS11Wrapper()
+        {
+            try
+            {
+                NativeLibrary.SetDllImportResolver(typeof(Pkcs11Library).Assembly, (name, assembly, path) =>
+                    (name == "libdl" && NativeLibrary.TryLoad("libdl.so.2", out IntPtr handle)) ? handle : IntPtr.Zero);
+            }
+            catch (InvalidOperationException)
+            {
+                // The application has set its own resolver for Pkcs11Interop already.
+            }
+        }
 
         /// <summary>
         /// Loads the module by path or soname (e.g. libopencryptoki.so.0). A module that fails to load

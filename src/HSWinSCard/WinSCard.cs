@@ -127,6 +127,11 @@ namespace HSWinSCard
             }
 
             var rc = GetStatusChangeNative(hContext, dwTimeout, rgReaderStates, cReaders);
+            if (rc == SCardFunctionReturnCodes.SCARD_F_COMM_ERROR)
+            {
+                // pcsc-lite reports pcscd going away during the wait as a broken connection.
+                rc = SCardFunctionReturnCodes.SCARD_E_SERVICE_STOPPED;
+            }
 
             if (pnp >= 0)
             {

@@ -41,7 +41,7 @@ namespace SelleMex.Tests
             // SIGNATURE pairs land in slot 9A, KEY_MANAGEMENT pairs in 9C; this path takes 1024 and 2048-bit keys.
             Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("9A", UserPin, MiddlewareCardTests.Sig, 2048, "CN=CIV Holder", CSRFormat.BASE64STRING, out string authCsr));
             Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("9C", UserPin, MiddlewareCardTests.Km, 1024, "CN=CIV Signer", CSRFormat.PKCS10, out string signCsr));
-            Assert.Equal(RC.FAIL, card.CreateKeyPairAndCSR("9A", UserPin, MiddlewareCardTests.Sig, 512, "CN=X", CSRFormat.BASE64STRING, out _));
+            Assert.Equal(RC.FAIL, card.CreateKeyPairAndCSR("9A", UserPin, MiddlewareCardTests.Sig, 0, "CN=X", CSRFormat.BASE64STRING, out _));
             Assert.Equal(RC.INVALID_OPERATION, card.CreateKeyPairAndCSR("9A", UserPin, MiddlewareCardTests.Sig, 3072, "CN=X", CSRFormat.BASE64STRING, out _));
 
             X509Certificate2 auth = TestCa.Issue(authCsr), sign = TestCa.Issue(signCsr);

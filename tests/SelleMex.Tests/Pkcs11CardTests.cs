@@ -29,6 +29,8 @@ namespace SelleMex.Tests
         // opencryptoki never sets a PIN back to its default (the SO PIN above), so a changed SO PIN
         // stays changed for the process; token.sh re-initialises the token for the next run.
         private static string currentSoPin = SoPin;
+        private static readonly X509Certificate2 ca = new CertificateRequest("CN=P11 Test CA", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
 
         [Fact]
         public void InitializeFindsTokenByReaderName()
@@ -55,16 +57,15 @@ namespace SelleMex.Tests
             AgnosticSmartCard card = live.Card;
 
             Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("spine_auth_01", UserPin, Sig, 2048, "CN=P11 Holder, O=SelleMex", CSRFormat.PKCS10, out string authCsr));
-            AssertCsr(authCsr, "CN=P11 Holder, O=SelleMex", 2048);
+            X509Certificate2 auth = IssueVerified(authCsr, "CN=P11 Holder, O=SelleMex", 2048);
             Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("spine_ccca_01", UserPin, Km, 1024, "CN=P11 Signer", CSRFormat.BASE64STRING, out string signCsr));
-            AssertCsr(signCsr, "CN=P11 Signer", 1024);
+            X509Certificate2 sign = IssueVerified(signCsr, "CN=P11 Signer", 1024);
             Assert.Equal(RC.CKR_PIN_INCORRECT, card.CreateKeyPairAndCSR("spine_auth_02", "00000000", Sig, 1024, "CN=X", CSRFormat.PKCS10, out string none));
             Assert.Equal(string.Empty, none);
             Assert.Equal(RC.OK, card.EnumerateAssociatedAppletContent(out List<string> labels));
             Assert.Equal(new[] { "spine_auth_01", "spine_ccca_01" }, labels.OrderBy(l => l));
             Assert.Equal(RC.FAIL, card.GetCardHolderAuthenticationCertificate(out byte[] _)); // key pair, no certificate yet
 
-            X509Certificate2 auth = TestCa.Issue(authCsr), sign = TestCa.Issue(signCsr);
             Assert.Equal(RC.FAIL, card.ImportCertificate("spine_ccca_01", UserPin, SmartCardCertType.SCARD_CERT_TYPE_KEY_MANAGEMENT, TestCa.Pem(auth)));
             Assert.Equal(RC.OK, card.ImportCertificate("spine_auth_01", UserPin, SmartCardCertType.SCARD_CERT_TYPE_SIGNING, TestCa.Pem(auth)));
             Assert.Equal(RC.OK, card.ImportCertificate("spine_ccca_01", UserPin, SmartCardCertType.SCARD_CERT_TYPE_KEY_MANAGEMENT, TestCa.Pem(sign)));
@@ -132,8 +133,12 @@ namespace SelleMex.Tests
             Assert.Equal(3, retries);
         }
 
-        /// <summary>The request carries the CDN and a key of the size, and verifies with that key.</summary>
-        private static void AssertCsr(string csr, string cdn, int keySize)
+        /// <summary>
+        /// Checks that the request carries the CDN and a key of the size and verifies with that key
+        /// (SHA-1 RSA under the OIW OID the API passes, which .NET does not check itself), then issues a
+        /// certificate for it.
+        /// </summary>
+        private static X509Certificate2 IssueVerified(string csr, string cdn, int keySize)
         {
             byte[] der = Convert.FromBase64String(Regex.Replace(csr, "-----[A-Z ]+-----|\\s", ""));
             CertificateRequest request = CertificateRequest.LoadSigningRequest(der, HashAlgorithmName.SHA1, CertificateRequestLoadOptions.SkipSignatureValidation);
@@ -145,6 +150,9 @@ namespace SelleMex.Tests
             ReadOnlyMemory<byte> info = body.ReadEncodedValue();
             body.ReadSequence();
             Assert.True(key.VerifyData(info.Span, body.ReadBitString(out _), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            byte[] serial = RandomNumberGenerator.GetBytes(8);
+            serial[0] &= 0x7F;
+            return request.Create(ca, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(30), serial);
         }
 
         /// <summary>The token's serial number as pkcsconf reports it.</summary>

@@ -35,6 +35,27 @@ namespace SelleMex.Tests
             return true;
         }
 
+        /// <summary>Waits (through a second PC/SC context) until the reader shows the wanted state bit.</summary>
+        private static SCARD_READERSTATE WaitForReaderState(string readerName, SCardState wanted)
+        {
+            WinSCard.SCardEstablishContext(SCardScope.SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out var hContext);
+            var states = new[] { new SCARD_READERSTATE { szReader = readerName } };
+            try
+            {
+                Assert.True(WaitFor(() =>
+                {
+                    WinSCard.SCardGetStatusChange(hContext, 100, states, 1);
+                    states[0].dwCurrentState = states[0].dwEventState;
+                    return (states[0].dwEventState & (uint)wanted) != 0;
+                }));
+                return states[0];
+            }
+            finally
+            {
+                WinSCard.SCardReleaseContext(hContext);
+            }
+        }
+
         private static string[] ActiveNames(SmartCardReaderMonitor monitor)
         {
             return monitor.GetActiveReadersList.Select(r => r.CardReaderName).OrderBy(n => n).ToArray();
@@ -146,22 +167,15 @@ namespace SelleMex.Tests
                 using (new VirtualCardDevice(35964, UnknownAtr))
                 {
                     // The card is really there (seen through a second PC/SC context) ...
-                    WinSCard.SCardEstablishContext(SCardScope.SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out var hContext);
-                    var states = new[] { new SCARD_READERSTATE { szReader = LiveCard.ReaderNames[1] } };
-                    Assert.True(WaitFor(() =>
-                    {
-                        WinSCard.SCardGetStatusChange(hContext, 100, states, 1);
-                        states[0].dwCurrentState = states[0].dwEventState;
-                        return (states[0].dwEventState & (uint)SCardState.SCARD_STATE_PRESENT) != 0;
-                    }));
-                    WinSCard.SCardReleaseContext(hContext);
-                    Assert.Equal(UnknownAtr, Convert.ToHexString(states[0].rgbAtr));
+                    var state = WaitForReaderState(LiveCard.ReaderNames[1], SCardState.SCARD_STATE_PRESENT);
+                    Assert.Equal(UnknownAtr, Convert.ToHexString(state.rgbAtr));
 
                     // ... but is not reported.
                     Thread.Sleep(1500);
                     Assert.False(detected);
                     Assert.False(reader.HasCard);
                 }
+                WaitForReaderState(LiveCard.ReaderNames[1], SCardState.SCARD_STATE_EMPTY);
             }
             finally
             {
@@ -173,6 +187,7 @@ namespace SelleMex.Tests
         [Fact]
         public void WinSCard_ReportsUnknownReaderAndEmptyReader()
         {
+            WaitForReaderState(LiveCard.ReaderNames[1], SCardState.SCARD_STATE_EMPTY);
             var hContext = IntPtr.Zero;
             Assert.Equal(SCardFunctionReturnCodes.SCARD_E_UNKNOWN_READER,
                          WinSCard.GetSmartCardReaderAttributes(ref hContext, "No Such Reader 00 00", false, null, out var attribs));

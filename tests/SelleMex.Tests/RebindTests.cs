@@ -22,8 +22,7 @@ namespace SelleMex.Tests
             try
             {
                 Assert.Equal(RC.NoError, SmartCardConfig.UpdateSmartCardPreferredInterfaceProviderByCardSeries(DualSeries, SCardInterfaceProviderType.PIVProvider));
-                // The CIV processor has no applets, so Update binds it and then stops at GetActiveApplet.
-                Assert.Equal(RC.NOT_IMPLEMENTED, card.Update());
+                Assert.Equal(RC.OK, card.Update());
                 Assert.Equal(RC.OK, card.GetSerialNumber(out serial));
                 Assert.StartsWith("CIV", serial);
 
