@@ -2,12 +2,12 @@
 # PKCS#11 host for the tests and the example (run as root, non-interactive; called by hosts.sh):
 # installs opencryptoki if missing, names the software token's slot 3 after reader "Virtual PCD 00 00",
 # wipes the token and (re)starts pkcsslotd, then initialises the token fresh (empty, no PIN failures):
-# SO PIN 87654321, user PIN 12345678.
+# SO PIN 87654320, user PIN 12345678.
 set -euo pipefail
 
 CONF=/etc/opencryptoki/opencryptoki.conf
 TOKDIR=/var/lib/opencryptoki/swtok
-SLOT=3 SO_PIN=87654321 USER_PIN=12345678 READER="Virtual PCD 00 00"
+SLOT=3 DEFAULT_SO_PIN=87654321 SO_PIN=87654320 USER_PIN=12345678 READER="Virtual PCD 00 00"
 
 if ! command -v pkcsslotd >/dev/null || [ ! -f "$CONF" ]; then
     export DEBIAN_FRONTEND=noninteractive
@@ -34,9 +34,10 @@ mkdir -p "$TOKDIR/TOK_OBJ"
 chgrp -R pkcs11 "$TOKDIR" && chmod -R g+rwX "$TOKDIR"
 pkcsslotd
 
-# A wiped token has opencryptoki's default SO PIN 87654321 (which C_SetPIN will not set again, so no -P):
-# initialise it with a label, then set the user PIN.
-echo "SelleMex" | pkcsconf -c $SLOT -I -S $SO_PIN >/dev/null
+# A wiped token has opencryptoki's default SO PIN 87654321, which C_SetPIN never sets again: initialise it
+# with a label, give it the SO PIN (not the default, so that a test can change it and back), then the user PIN.
+echo "SelleMex" | pkcsconf -c $SLOT -I -S $DEFAULT_SO_PIN >/dev/null
+pkcsconf -c $SLOT -P -S $DEFAULT_SO_PIN -n $SO_PIN >/dev/null
 pkcsconf -c $SLOT -u -S $SO_PIN -n $USER_PIN >/dev/null
 
 # pkcsconf exits 0 on errors: check the token flags instead.

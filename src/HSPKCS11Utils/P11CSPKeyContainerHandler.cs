@@ -25,19 +25,16 @@ namespace HSPKCS11Utils
         private const int MaxPinTries = 3;
         private static readonly CKO[] EntryClasses = { CKO.CKO_PRIVATE_KEY, CKO.CKO_PUBLIC_KEY, CKO.CKO_CERTIFICATE };
 
-        private IP11CardContentProcessor _processor;
         private IAppletInfo _activeApplet;
 
         public P11CSPKeyContainerHandler()
         {
         }
 
+        /// <summary>Checks that there is a content processor to work for.</summary>
         public PKCS11ReturnCode Initialize(IP11CardContentProcessor processor)
         {
-            if (processor == null)
-                return PKCS11ReturnCode.CKR_ARGUMENTS_BAD;
-            _processor = processor;
-            return PKCS11ReturnCode.CKR_OK;
+            return (processor == null) ? PKCS11ReturnCode.CKR_ARGUMENTS_BAD : PKCS11ReturnCode.CKR_OK;
         }
 
         /// <summary>The applet last set on this handler; SC_P11_E_FILE_NOT_FOUND when none was set.</summary>

@@ -124,37 +124,31 @@ namespace HSPKCS11Utils
     }
 
     /// <summary>
-    /// The token found in a slot (values from C_GetTokenInfo, trimmed).
+    /// The token found in a slot (from C_GetTokenInfo).
     /// </summary>
     public class P11TokenDetails
     {
         public ulong slotID;
-        public string label;
-        public string manufacturerID;
-        public string model;
         public string serialNumber;
         public ulong flags;
     }
 
     /// <summary>
-    /// A slot holding a token (description trimmed).
+    /// A slot holding a token.
     /// </summary>
     public class P11SlotDetails
     {
         public ulong slotID;
-        public string slotDescription;
         public P11TokenDetails tokenDetails;
     }
 
     /// <summary>
-    /// The card PKCS#11 identified: the module, the slot and token, and the reader name.
+    /// The card PKCS#11 identified: the module and the slot with the token.
     /// </summary>
     public class P11SupportedCard
     {
         public PKCS11Wrapper wrapper;
         public P11SlotDetails slotDetails;
-        public string readerName;
-        public SmartCardConfigContainer configContainer;
     }
 
     /// <summary>

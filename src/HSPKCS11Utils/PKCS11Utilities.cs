@@ -128,9 +128,7 @@ namespace HSPKCS11Utils
                 outSupportedCard = new P11SupportedCard()
                 {
                     wrapper = wrapper,
-                    readerName = readerName,
-                    configContainer = configContainer,
-                    slotDetails = new P11SlotDetails() { slotID = slot, slotDescription = description, tokenDetails = token }
+                    slotDetails = new P11SlotDetails() { slotID = slot, tokenDetails = token }
                 };
                 return PKCS11ReturnCode.CKR_OK;
             }
@@ -148,9 +146,6 @@ namespace HSPKCS11Utils
                 outToken = new P11TokenDetails()
                 {
                     slotID = slotID,
-                    label = FixedText(info.Label),
-                    manufacturerID = FixedText(info.ManufacturerId),
-                    model = FixedText(info.Model),
                     serialNumber = FixedText(info.SerialNumber),
                     flags = info.Flags
                 };

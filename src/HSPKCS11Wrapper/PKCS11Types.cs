@@ -25,7 +25,6 @@ namespace HSPKCS11Wrapper
     public enum CK_MECHANISM_TYPE : uint
     {
         CKM_RSA_PKCS_KEY_PAIR_GEN = 0x0,
-        CKM_RSA_PKCS = 0x1,
         CKM_SHA1_RSA_PKCS = 0x6,
         CKM_SHA256_RSA_PKCS = 0x40
     }
@@ -63,7 +62,6 @@ namespace HSPKCS11Wrapper
     public static class PKCS11Crypt
     {
         public const string szOID_OIWSEC_sha1RSASign = "1.3.14.3.2.29";
-        public const string szOID_RSA_SHA1RSA = "1.2.840.113549.1.1.5";
     }
 
     /// <summary>

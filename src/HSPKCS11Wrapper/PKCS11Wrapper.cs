@@ -12,11 +12,13 @@ namespace HSPKCS11Wrapper
     /// <summary>
     /// One loaded PKCS#11 module. Hands each call on to the Pkcs11Interop low-level API for 64-bit
     /// Unix (CK_ULONG is 8 bytes); session handles are given out as the <c>uint</c> the callers use.
+    /// PINs are passed as ASCII, as the card API handles them (a non-ASCII character becomes '?'), so a
+    /// PIN of n characters is n bytes long.
     /// </summary>
-    public class PKCS11Wrapper : IDisposable
+    public class PKCS11Wrapper
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
-        private Pkcs11Library _library;
+        private readonly Pkcs11Library _library;
 
         /// <summary>
         /// Pkcs11Interop imports dlopen from "libdl"; glibc 2.34+ ships only libdl.so.2, so map the name
@@ -127,7 +129,7 @@ namespace HSPKCS11Wrapper
 
         public PKCS11ReturnCode C_Login(uint session, CK_USER_TYPE userType, string pin)
         {
-            byte[] pinBytes = Encoding.UTF8.GetBytes(pin ?? string.Empty);
+            byte[] pinBytes = Encoding.ASCII.GetBytes(pin ?? string.Empty);
             return Log("C_Login", Library.C_Login(session, (CKU)userType, pinBytes, (ulong)pinBytes.Length));
         }
 
@@ -139,15 +141,15 @@ namespace HSPKCS11Wrapper
         /// <summary>Sets the user PIN; the session must be logged in as SO.</summary>
         public PKCS11ReturnCode C_InitPIN(uint session, string pin)
         {
-            byte[] pinBytes = Encoding.UTF8.GetBytes(pin ?? string.Empty);
+            byte[] pinBytes = Encoding.ASCII.GetBytes(pin ?? string.Empty);
             return Log("C_InitPIN", Library.C_InitPIN(session, pinBytes, (ulong)pinBytes.Length));
         }
 
         /// <summary>Changes the PIN of the user the session is logged in as (user when not logged in).</summary>
         public PKCS11ReturnCode C_SetPIN(uint session, string oldPin, string newPin)
         {
-            byte[] oldBytes = Encoding.UTF8.GetBytes(oldPin ?? string.Empty);
-            byte[] newBytes = Encoding.UTF8.GetBytes(newPin ?? string.Empty);
+            byte[] oldBytes = Encoding.ASCII.GetBytes(oldPin ?? string.Empty);
+            byte[] newBytes = Encoding.ASCII.GetBytes(newPin ?? string.Empty);
             return Log("C_SetPIN", Library.C_SetPIN(session, oldBytes, (ulong)oldBytes.Length, newBytes, (ulong)newBytes.Length));
         }
 
@@ -259,14 +261,6 @@ namespace HSPKCS11Wrapper
             if (rv == PKCS11ReturnCode.CKR_OK)
                 signature = buffer[..(int)len];
             return rv;
-        }
-
-        public void Dispose()
-        {
-            if (isInitialized)
-                C_Finalize(IntPtr.Zero);
-            _library?.Dispose();
-            _library = null;
         }
 
         private Pkcs11Library Library => _library ?? throw new PKCS11Exception("PKCS#11 module '" + LibraryPath + "' is not loaded",

@@ -17,20 +17,16 @@ namespace SelleMex.Tests
     /// <summary>
     /// AgnosticSmartCard jobs on the PKCS#11 CSP path: a card in "Virtual PCD 00 00" whose content is
     /// the opencryptoki soft token in the slot of that name (scripts/token.sh). Each test leaves the
-    /// token empty with its PINs usable.
+    /// token empty with its PINs as token.sh set them.
     /// </summary>
     public class Pkcs11CardTests
     {
         private const string Atr = "3B0450313101";
         private const string UserPin = "12345678";
-        private const string SoPin = "87654321";
+        private const string SoPin = "87654320";
         private const SmartCardKeyPairType Sig = SmartCardKeyPairType.SCARD_KEY_PAIR_TYPE_RSA_1024_2048_SIGNATURE;
         private const SmartCardKeyPairType Km = SmartCardKeyPairType.SCARD_KEY_PAIR_TYPE_RSA_1024_2048_KEY_MANAGEMENT;
-        // opencryptoki never sets a PIN back to its default (the SO PIN above), so a changed SO PIN
-        // stays changed for the process; token.sh re-initialises the token for the next run.
-        private static string currentSoPin = SoPin;
-        private static readonly X509Certificate2 ca = new CertificateRequest("CN=P11 Test CA", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        private static readonly X509Certificate2 ca = CreateCa();
 
         [Fact]
         public void InitializeFindsTokenByReaderName()
@@ -41,7 +37,7 @@ namespace SelleMex.Tests
             Assert.True(card.IsValid);
             Assert.Equal(RC.OK, card.Initialize());
             Assert.Equal(RC.OK, card.GetSerialNumber(out string serial));
-            Assert.Equal(TokenSerial(), serial);
+            Assert.Equal(Regex.Match(TokenInfo(), @"Serial Number:\s*(\S+)").Groups[1].Value, serial);
             Assert.Equal(RC.NOTHING_ENUMERATED, card.EnumerateAssociatedAppletContent(out _));
 
             Assert.Equal(SmartCardContentValidity.UNSUPPORTED, card.CheckContentValidity());
@@ -55,49 +51,55 @@ namespace SelleMex.Tests
         {
             using LiveCard live = LiveCard.Insert(Atr, 0);
             AgnosticSmartCard card = live.Card;
+            try
+            {
+                Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("spine_auth_01", UserPin, Sig, 2048, "CN=P11 Holder, O=SelleMex", CSRFormat.PKCS10, out string authCsr));
+                X509Certificate2 auth = IssueVerified(authCsr, "CN=P11 Holder, O=SelleMex", 2048);
+                Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("spine_ccca_01", UserPin, Km, 1024, "CN=P11 Signer", CSRFormat.BASE64STRING, out string signCsr));
+                X509Certificate2 sign = IssueVerified(signCsr, "CN=P11 Signer", 1024);
+                Assert.Equal(RC.CKR_PIN_INCORRECT, card.CreateKeyPairAndCSR("spine_auth_02", "00000000", Sig, 1024, "CN=X", CSRFormat.PKCS10, out string none));
+                Assert.Equal(string.Empty, none);
+                Assert.Equal(RC.OK, card.EnumerateAssociatedAppletContent(out List<string> labels));
+                Assert.Equal(new[] { "spine_auth_01", "spine_ccca_01" }, labels.OrderBy(l => l));
+                Assert.Equal(RC.FAIL, card.GetCardHolderAuthenticationCertificate(out byte[] _)); // key pair, no certificate yet
 
-            Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("spine_auth_01", UserPin, Sig, 2048, "CN=P11 Holder, O=SelleMex", CSRFormat.PKCS10, out string authCsr));
-            X509Certificate2 auth = IssueVerified(authCsr, "CN=P11 Holder, O=SelleMex", 2048);
-            Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("spine_ccca_01", UserPin, Km, 1024, "CN=P11 Signer", CSRFormat.BASE64STRING, out string signCsr));
-            X509Certificate2 sign = IssueVerified(signCsr, "CN=P11 Signer", 1024);
-            Assert.Equal(RC.CKR_PIN_INCORRECT, card.CreateKeyPairAndCSR("spine_auth_02", "00000000", Sig, 1024, "CN=X", CSRFormat.PKCS10, out string none));
-            Assert.Equal(string.Empty, none);
-            Assert.Equal(RC.OK, card.EnumerateAssociatedAppletContent(out List<string> labels));
-            Assert.Equal(new[] { "spine_auth_01", "spine_ccca_01" }, labels.OrderBy(l => l));
-            Assert.Equal(RC.FAIL, card.GetCardHolderAuthenticationCertificate(out byte[] _)); // key pair, no certificate yet
+                Assert.Equal(RC.CKR_ATTRIBUTE_VALUE_INVALID, card.ImportCertificate("spine_ccca_01", UserPin, SmartCardCertType.SCARD_CERT_TYPE_KEY_MANAGEMENT, TestCa.Pem(auth))); // not its key
+                Assert.Equal(RC.OK, card.ImportCertificate("spine_auth_01", UserPin, SmartCardCertType.SCARD_CERT_TYPE_SIGNING, TestCa.Pem(auth)));
+                Assert.Equal(RC.OK, card.ImportCertificate("spine_ccca_01", UserPin, SmartCardCertType.SCARD_CERT_TYPE_KEY_MANAGEMENT, TestCa.Pem(sign)));
 
-            Assert.Equal(RC.FAIL, card.ImportCertificate("spine_ccca_01", UserPin, SmartCardCertType.SCARD_CERT_TYPE_KEY_MANAGEMENT, TestCa.Pem(auth)));
-            Assert.Equal(RC.OK, card.ImportCertificate("spine_auth_01", UserPin, SmartCardCertType.SCARD_CERT_TYPE_SIGNING, TestCa.Pem(auth)));
-            Assert.Equal(RC.OK, card.ImportCertificate("spine_ccca_01", UserPin, SmartCardCertType.SCARD_CERT_TYPE_KEY_MANAGEMENT, TestCa.Pem(sign)));
+                Assert.Equal(RC.OK, card.GetCertificateByAssociationLabel("spine_auth_01", out byte[] der, out string subject));
+                Assert.Equal(auth.RawData, der);
+                Assert.Equal("CN=P11 Holder, O=SelleMex", subject);
+                Assert.Equal(RC.OK, card.GetCertificateByAssociationLabel("spine_ccca_01", out byte[] raw));
+                Assert.Equal(sign.RawData, raw);
+                Assert.Equal(RC.OK, card.GetCertificateByAssociationLabel("spine_auth_01", out X509Certificate2 cert));
+                Assert.Equal(auth.Thumbprint, cert.Thumbprint);
+                Assert.Equal(RC.FAIL, card.GetCertificateByAssociationLabel("no_such_label", out byte[] _));
 
-            Assert.Equal(RC.OK, card.GetCertificateByAssociationLabel("spine_auth_01", out byte[] der, out string subject));
-            Assert.Equal(auth.RawData, der);
-            Assert.Equal("CN=P11 Holder, O=SelleMex", subject);
-            Assert.Equal(RC.OK, card.GetCertificateByAssociationLabel("spine_ccca_01", out byte[] raw));
-            Assert.Equal(sign.RawData, raw);
-            Assert.Equal(RC.OK, card.GetCertificateByAssociationLabel("spine_auth_01", out X509Certificate2 cert));
-            Assert.Equal(auth.Thumbprint, cert.Thumbprint);
-            Assert.Equal(RC.FAIL, card.GetCertificateByAssociationLabel("no_such_label", out byte[] _));
+                // LEGACY: holder authentication = spine_auth, signing = spine_ccca; the other two are not served.
+                Assert.Equal(RC.OK, card.GetCardHolderAuthenticationCertificate(out byte[] holderDer));
+                Assert.Equal(auth.RawData, holderDer);
+                Assert.Equal(RC.OK, card.GetCardHolderAuthenticationCertificate(out X509Certificate2 holder));
+                Assert.Equal(auth.Thumbprint, holder.Thumbprint);
+                Assert.Equal(RC.OK, card.GetDigitalSigningCertificate(out byte[] signDer));
+                Assert.Equal(sign.RawData, signDer);
+                Assert.Equal(RC.OK, card.GetDigitalSigningCertificate(out X509Certificate2 signing));
+                Assert.Equal(sign.Thumbprint, signing.Thumbprint);
+                Assert.Equal(RC.NOT_IMPLEMENTED, card.GetCardEncryptionCertificate(out byte[] _));
+                Assert.Equal(RC.NOT_IMPLEMENTED, card.GetCardAuthenticationCertificate(out X509Certificate2 _));
 
-            // LEGACY: holder authentication = spine_auth, signing = spine_ccca; the other two are not served.
-            Assert.Equal(RC.OK, card.GetCardHolderAuthenticationCertificate(out byte[] holderDer));
-            Assert.Equal(auth.RawData, holderDer);
-            Assert.Equal(RC.OK, card.GetCardHolderAuthenticationCertificate(out X509Certificate2 holder));
-            Assert.Equal(auth.Thumbprint, holder.Thumbprint);
-            Assert.Equal(RC.OK, card.GetDigitalSigningCertificate(out byte[] signDer));
-            Assert.Equal(sign.RawData, signDer);
-            Assert.Equal(RC.OK, card.GetDigitalSigningCertificate(out X509Certificate2 signing));
-            Assert.Equal(sign.Thumbprint, signing.Thumbprint);
-            Assert.Equal(RC.NOT_IMPLEMENTED, card.GetCardEncryptionCertificate(out byte[] _));
-            Assert.Equal(RC.NOT_IMPLEMENTED, card.GetCardAuthenticationCertificate(out X509Certificate2 _));
-
-            Assert.Equal(RC.OK, card.DeleteAssociatedAppletContentByAssociationLabel("spine_auth_01", UserPin));
-            Assert.Equal(RC.FAIL, card.DeleteAssociatedAppletContentByAssociationLabel("spine_auth_01", UserPin));
-            Assert.Equal(RC.OK, card.DeleteAllAssociatedAppletContent(UserPin));
-            Assert.Equal(RC.NOTHING_ENUMERATED, card.EnumerateAssociatedAppletContent(out _));
-            Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("pending", UserPin, Sig, 1024, "CN=Pending", CSRFormat.BASE64STRING, out _));
-            Assert.Equal(RC.OK, card.DeleteAllAssociatedCardContent(UserPin));
-            Assert.Equal(RC.NOTHING_ENUMERATED, card.EnumerateAssociatedAppletContent(out _));
+                Assert.Equal(RC.OK, card.DeleteAssociatedAppletContentByAssociationLabel("spine_auth_01", UserPin));
+                Assert.Equal(RC.FAIL, card.DeleteAssociatedAppletContentByAssociationLabel("spine_auth_01", UserPin));
+                Assert.Equal(RC.OK, card.DeleteAllAssociatedAppletContent(UserPin));
+                Assert.Equal(RC.NOTHING_ENUMERATED, card.EnumerateAssociatedAppletContent(out _));
+                Assert.Equal(RC.OK, card.CreateKeyPairAndCSR("pending", UserPin, Sig, 1024, "CN=Pending", CSRFormat.BASE64STRING, out _));
+                Assert.Equal(RC.OK, card.DeleteAllAssociatedCardContent(UserPin));
+                Assert.Equal(RC.NOTHING_ENUMERATED, card.EnumerateAssociatedAppletContent(out _));
+            }
+            finally
+            {
+                card.DeleteAllAssociatedCardContent(UserPin);
+            }
         }
 
         [Fact]
@@ -106,31 +108,40 @@ namespace SelleMex.Tests
             using LiveCard live = LiveCard.Insert(Atr, 0);
             AgnosticSmartCard card = live.Card;
             int retries = 0;
+            string soPin = SoPin;
+            try
+            {
+                Assert.Equal(RC.OK, card.ValidatePin(SmartCardUserType.USER, UserPin, ref retries));
+                Assert.Equal(3, retries);
+                Assert.Equal(RC.CKR_PIN_INCORRECT, card.ValidatePin(SmartCardUserType.USER, "11111111", ref retries));
+                Assert.Equal(2, retries);
+                Assert.Equal(RC.CKR_PIN_INCORRECT, card.ValidatePin(SmartCardUserType.ADMIN, "11111111", ref retries));
+                Assert.Equal(2, retries);
+                Assert.Equal(RC.OK, card.ValidatePin(SmartCardUserType.ADMIN, soPin, ref retries));
+                Assert.Equal(3, retries);
 
-            Assert.Equal(RC.OK, card.ValidatePin(SmartCardUserType.USER, UserPin, ref retries));
-            Assert.Equal(3, retries);
-            Assert.Equal(RC.CKR_PIN_INCORRECT, card.ValidatePin(SmartCardUserType.USER, "11111111", ref retries));
-            Assert.Equal(2, retries);
-            Assert.Equal(RC.CKR_PIN_INCORRECT, card.ValidatePin(SmartCardUserType.ADMIN, "11111111", ref retries));
-            Assert.Equal(2, retries);
-            Assert.Equal(RC.OK, card.ValidatePin(SmartCardUserType.ADMIN, currentSoPin, ref retries));
-            Assert.Equal(3, retries);
+                Assert.Equal(RC.OK, card.ChangeUserPin(UserPin, "24681357"));
+                Assert.Equal(RC.CKR_PIN_INCORRECT, card.ValidatePin(SmartCardUserType.USER, UserPin, ref retries));
+                Assert.Equal(RC.OK, card.ChangeAdminPin(soPin, "99887755"));
+                soPin = "99887755";
+                Assert.Equal(RC.OK, card.ChangeAdminPin(Encoding.ASCII.GetBytes(soPin), Encoding.ASCII.GetBytes(SoPin)));
+                soPin = SoPin;
+                Assert.Equal(RC.OK, card.ValidatePin(SmartCardUserType.ADMIN, soPin, ref retries));
 
-            Assert.Equal(RC.OK, card.ChangeUserPin(UserPin, "24681357"));
-            Assert.Equal(RC.CKR_PIN_INCORRECT, card.ValidatePin(SmartCardUserType.USER, UserPin, ref retries));
-            string newSoPin = currentSoPin == "99887766" ? "99887755" : "99887766";
-            Assert.Equal(RC.OK, card.ChangeAdminPin(Encoding.ASCII.GetBytes(currentSoPin), Encoding.ASCII.GetBytes(newSoPin)));
-            currentSoPin = newSoPin;
-            Assert.Equal(RC.OK, card.ValidatePin(SmartCardUserType.ADMIN, currentSoPin, ref retries));
-
-            // LockUserPin spends the tries with random PINs until the token reports the PIN locked.
-            Assert.Equal(RC.OK, card.LockUserPin());
-            Assert.Equal(RC.FAIL, card.ValidatePin(SmartCardUserType.USER, "24681357", ref retries)); // CKR_PIN_LOCKED
-            Assert.Equal(0, retries);
-            Assert.Equal(RC.CKR_PIN_INCORRECT, card.UnblockUserPin("00000000", UserPin));
-            Assert.Equal(RC.OK, card.UnblockUserPin(currentSoPin, UserPin));
-            Assert.Equal(RC.OK, card.ValidatePin(SmartCardUserType.USER, UserPin, ref retries));
-            Assert.Equal(3, retries);
+                // LockUserPin spends the tries with random PINs until the token reports the PIN locked.
+                Assert.Equal(RC.OK, card.LockUserPin());
+                Assert.Contains("USER_PIN_LOCKED", TokenInfo());
+                Assert.Equal(RC.FAIL, card.ValidatePin(SmartCardUserType.USER, "24681357", ref retries)); // CKR_PIN_LOCKED
+                Assert.Equal(0, retries);
+                Assert.Equal(RC.CKR_PIN_INCORRECT, card.UnblockUserPin("00000000", UserPin));
+                Assert.Equal(RC.OK, card.UnblockUserPin(soPin, UserPin));
+                Assert.Equal(RC.OK, card.ValidatePin(SmartCardUserType.USER, UserPin, ref retries));
+                Assert.Equal(3, retries);
+            }
+            finally
+            {
+                card.UnblockUserPin(soPin, UserPin);
+            }
         }
 
         /// <summary>
@@ -141,7 +152,7 @@ namespace SelleMex.Tests
         private static X509Certificate2 IssueVerified(string csr, string cdn, int keySize)
         {
             byte[] der = Convert.FromBase64String(Regex.Replace(csr, "-----[A-Z ]+-----|\\s", ""));
-            CertificateRequest request = CertificateRequest.LoadSigningRequest(der, HashAlgorithmName.SHA1, CertificateRequestLoadOptions.SkipSignatureValidation);
+            CertificateRequest request = CertificateRequest.LoadSigningRequest(der, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.SkipSignatureValidation, RSASignaturePadding.Pkcs1);
             Assert.Equal(cdn, request.SubjectName.Name);
             using RSA key = request.PublicKey.GetRSAPublicKey();
             Assert.Equal(keySize, key.KeySize);
@@ -155,13 +166,20 @@ namespace SelleMex.Tests
             return request.Create(ca, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(30), serial);
         }
 
-        /// <summary>The token's serial number as pkcsconf reports it.</summary>
-        private static string TokenSerial()
+        private static X509Certificate2 CreateCa()
+        {
+            var request = new CertificateRequest("CN=P11 Test CA", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        }
+
+        /// <summary>The token as pkcsconf reports it (serial number, flags).</summary>
+        private static string TokenInfo()
         {
             using Process p = Process.Start(new ProcessStartInfo("pkcsconf", "-c 3 -t") { RedirectStandardOutput = true });
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            return Regex.Match(output, @"Serial Number:\s*(\S+)").Groups[1].Value;
+            return output;
         }
     }
 }
