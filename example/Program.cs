@@ -17,13 +17,13 @@ monitor.OnCreateCardReader = attribs =>
         card.GetATR(out string atr);
         card.GetSerialNumber(out string serial);
         card.EnumerateAssociatedAppletContent(out List<string> labels);
-        Console.WriteLine("Card in '" + attribs.CardReaderName + "': ATR " + atr + ", serial " + serial
+        Console.WriteLine("Card in '" + reader.CardReaderName + "': ATR " + atr + ", serial " + serial
                           + ", labels [" + string.Join(", ", labels ?? new List<string>()) + "]");
     };
-    reader.OnCardRemoved += (card, status) => Console.WriteLine("Card removed from '" + attribs.CardReaderName + "' (" + status + ")");
+    reader.OnCardRemoved += (card, status) => Console.WriteLine("Card removed from '" + reader.CardReaderName + "' (" + status + ")");
     return reader;
 };
-monitor.OnAddedCardReader = reader => Console.WriteLine("Reader added");
+monitor.OnAddedCardReader = reader => Console.WriteLine("Reader added: " + reader.CardReaderName);
 Console.WriteLine("StartCardReaderMonitor: " + monitor.StartCardReaderMonitor(SmartCardReaderMonitorType.PLUGANDPLAY));
 Console.WriteLine("Watching readers; press Enter to stop.");
 

@@ -52,7 +52,6 @@ namespace HSUtils
     public enum HSSetupDiGetDeviceRegistryPropertyEnum
     {
         SPDRP_DEVICEDESC = 0x00,
-        SPDRP_HARDWAREID = 0x01,
         SPDRP_FRIENDLYNAME = 0x0C
     }
 }
