@@ -317,7 +317,7 @@ namespace SelleMex
                         // preferred DLL entry changed. Otherwise the existing wrapper is kept and
                         // just receives the current reader attributes.
                         if ((this._processor == null) ||
-                            (((this._processor as IAGSCardP11Wrapper).DLLEntryUniqueID !=
+                            (((this._processor as IAGSCardP11Wrapper)?.DLLEntryUniqueID !=
                               this._SCardDLLEntry.UniqueID)))
                         {
                             this._processor = new AGSCardP11CSPWrapper(_cardReaderAttribs, this._SCardInfoAssoc, this._SCardDLLEntry);

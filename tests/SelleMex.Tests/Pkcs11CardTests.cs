@@ -174,7 +174,7 @@ namespace SelleMex.Tests
         }
 
         /// <summary>The token as pkcsconf reports it (serial number, flags).</summary>
-        private static string TokenInfo()
+        internal static string TokenInfo()
         {
             using Process p = Process.Start(new ProcessStartInfo("pkcsconf", "-c 3 -t") { RedirectStandardOutput = true });
             string output = p.StandardOutput.ReadToEnd();

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 using SmartCardAccessProviders;
 using SmartCardPlatformConfig;
 using Xunit;
@@ -6,7 +8,8 @@ using RC = HSUtils.CommonReturnCode;
 namespace SelleMex.Tests
 {
     /// <summary>
-    /// A live card follows its registry entry from the middleware to the CIV provider and back.
+    /// A live card follows its registry entry from the middleware to the CIV provider, back, to the
+    /// PKCS#11 provider (the token of "Virtual PCD 00 00") and back.
     /// </summary>
     public class RebindTests
     {
@@ -15,7 +18,7 @@ namespace SelleMex.Tests
         [Fact]
         public void UpdateRebindsTheCardToTheNewPreferredProvider()
         {
-            using LiveCard live = LiveCard.Insert("3B0452424401", 1);
+            using LiveCard live = LiveCard.Insert("3B0452424401", 0);
             AgnosticSmartCard card = live.Card;
             Assert.Equal(RC.OK, card.GetSerialNumber(out string serial));
             Assert.StartsWith("MW", serial);
@@ -31,6 +34,16 @@ namespace SelleMex.Tests
                 card.OnCheckActiveATRMode = (out ATRMode mode) => { mode = ATRMode.COMPATABILITY; consulted = true; return RC.OK; };
                 Assert.Equal(RC.OK, card.Update());
                 Assert.True(consulted);
+                Assert.Equal(RC.OK, card.GetSerialNumber(out serial));
+                Assert.StartsWith("MW", serial);
+
+                Assert.Equal(RC.NoError, SmartCardConfig.UpdateSmartCardPreferredInterfaceProviderByCardSeries(DualSeries, SCardInterfaceProviderType.PKCS11Provider));
+                Assert.Equal(RC.OK, card.Update());
+                Assert.Equal(RC.OK, card.GetSerialNumber(out serial));
+                Assert.Equal(Regex.Match(Pkcs11CardTests.TokenInfo(), @"Serial Number:\s*(\S+)").Groups[1].Value, serial);
+
+                Assert.Equal(RC.NoError, SmartCardConfig.UpdateSmartCardPreferredInterfaceProviderByCardSeries(DualSeries, SCardInterfaceProviderType.Win10NGCProvider));
+                Assert.Equal(RC.OK, card.Update());
                 Assert.Equal(RC.OK, card.GetSerialNumber(out serial));
                 Assert.StartsWith("MW", serial);
             }
