@@ -289,7 +289,7 @@ namespace SelleMex
                     // With several applets defined, the card itself is asked which one is active.
                     // This needs InitializeProcessor to have set the handler and the supported
                     // card.
-                    _P11CSPKeyContHndlr.GetActiveApplet(_P11Wrapper,_P11SupportedCard.slotDetails.tokenDetails, out activeApplet);
+                    p11RV = _P11CSPKeyContHndlr.GetActiveApplet(_P11Wrapper,_P11SupportedCard.slotDetails.tokenDetails, out activeApplet);
                 }
             }
             catch (Exception e)
@@ -648,14 +648,14 @@ namespace SelleMex
 
                     if (e.GetType() == typeof(PKCS11Exception))
                     {
-                        p11RV = (e as PKCS11Exception).returnCode;
+                        methodRV = (e as PKCS11Exception).returnCode;
                         msgStr = "PKCS#11 Exception occurred: " + e.Message;
                     }
                     else
                     {
-                        if (p11RV == PKCS11ReturnCode.CKR_OK)
+                        if (methodRV == PKCS11ReturnCode.CKR_OK)
                         {
-                            p11RV = PKCS11ReturnCode.CKR_GENERAL_ERROR;
+                            methodRV = PKCS11ReturnCode.CKR_GENERAL_ERROR;
                         }
 
                         msgStr = "Exception occurred: " + e.Message + ".";
@@ -758,14 +758,14 @@ namespace SelleMex
 
                     if (e.GetType() == typeof(PKCS11Exception))
                     {
-                        p11RV = (e as PKCS11Exception).returnCode;
+                        methodRV = (e as PKCS11Exception).returnCode;
                         msgStr = "PKCS#11 Exception occurred: " + e.Message;
                     }
                     else
                     {
-                        if (p11RV == PKCS11ReturnCode.CKR_OK)
+                        if (methodRV == PKCS11ReturnCode.CKR_OK)
                         {
-                            p11RV = PKCS11ReturnCode.CKR_GENERAL_ERROR;
+                            methodRV = PKCS11ReturnCode.CKR_GENERAL_ERROR;
                         }
 
                         msgStr = "Exception occurred: " + e.Message + ".";

@@ -1551,7 +1551,7 @@ namespace SelleMex
                                 throw new CommonException("GetCertificateByKeyContainerName failed",
                                                           returnCode);
 
-                            cert = certificateContainerObj.X509Certificate;
+                            cert = certificateContainerObj?.X509Certificate;
                         }
                         else
                         {
@@ -1767,7 +1767,7 @@ namespace SelleMex
                                 throw new CommonException("GetCertificateByKeyContainerName failed",
                                                           returnCode);
 
-                            cert = certificateContainerObj.X509Certificate;
+                            cert = certificateContainerObj?.X509Certificate;
                         }
                         else
                         {
@@ -1904,7 +1904,7 @@ namespace SelleMex
                             throw new CommonException("GetCertificateByKeyContainerName failed",
                                                       returnCode);
 
-                        cert = certificateContainerObj.X509Certificate;
+                        cert = certificateContainerObj?.X509Certificate;
                     }
                     else
                     {
@@ -2042,7 +2042,7 @@ namespace SelleMex
                             throw new CommonException("GetCertificateByKeyContainerName failed",
                                                       returnCode);
 
-                        cert = certificateContainerObj.X509Certificate;
+                        cert = certificateContainerObj?.X509Certificate;
                     }
                     else
                     {

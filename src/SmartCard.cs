@@ -93,10 +93,11 @@ namespace SelleMex
                                             out _hCardContext,
                                             out cardActiveProtocol);
             // If connecting fails after the context was established, the constructor throws and
-            // the caller gets no instance to dispose. Releasing _hContext is then left to the
-            // finalizer.
+            // the caller gets no instance to dispose, so the context is released here.
             if (scardRet != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
             {
+                WinSCard.SCardReleaseContext(_hContext);
+                _hContext = IntPtr.Zero;
                 throw new SCardException("SCardConnect failed", scardRet);
             }
 
@@ -129,12 +130,13 @@ namespace SelleMex
         {
             if (!_disposed)
             {
-                // The flag is cleared and the thread joined while _guard is held. A worker body
-                // must be able to finish without taking _guard, or Dispose waits on it
+                // The flag is cleared and the thread joined while _guard is held, also after
+                // StopWorkerThread, so the handles are released only once the worker has ended. A
+                // worker body must be able to finish without taking _guard, or Dispose waits on it
                 // indefinitely.
                 lock (_guard)
                 {
-                    if (_workerRunning == true)
+                    if (_workerThread != null)
                     {
                         _workerRunning = false;
                         if (_workerThread != null)
@@ -359,11 +361,16 @@ namespace SelleMex
                 lock (_RWIEventCounterGuard)
                 {
                     // Each INACTIVE is meant to pair with one earlier ACTIVEREAD or ACTIVEWRITE.
-                    // Changed fires only when the last outstanding operation ends.
-                    _RWIEventCounter--;
-                    if (_RWIEventCounter == 0 && _OnReadWriteChanged != null)
+                    // Changed fires only when the last outstanding operation ends. An INACTIVE with
+                    // none outstanding, such as one after NOCARD, INVALID or ERROR reset the
+                    // counter, changes nothing.
+                    if (_RWIEventCounter > 0)
                     {
-                        _OnReadWriteChanged(rwEvent, infoString);
+                        _RWIEventCounter--;
+                        if (_RWIEventCounter == 0 && _OnReadWriteChanged != null)
+                        {
+                            _OnReadWriteChanged(rwEvent, infoString);
+                        }
                     }
                 }
             }

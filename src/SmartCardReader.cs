@@ -510,7 +510,8 @@ namespace SelleMex
                 else
                 {
                     // With no factory callback no card object can be built. The connected handle
-                    // is left open and this code is returned to the monitor, which logs it.
+                    // is disconnected and this code is returned to the monitor, which logs it.
+                    WinSCard.SCardDisconnect(_hCardContext, SCardDisposition.SCARD_LEAVE_CARD);
                     scardRc = SCardFunctionReturnCodes.SCARD_E_UNSUPPORTED_FEATURE;
                     NLog.LogManager.GetCurrentClassLogger()?.Warn("Can not create a Smart Card instance as no event handler present.");
                 }

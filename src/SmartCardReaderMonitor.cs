@@ -57,6 +57,13 @@ namespace SelleMex
 
             try
             {
+                // A monitor thread that was stopped but has not left its loop yet is waited for,
+                // outside the lock its cleanup takes, so that two never run side by side.
+                if (_thrdRdrRunThread == false && _thrdRdrMon != null && _thrdRdrMon != Thread.CurrentThread)
+                {
+                    _thrdRdrMon.Join();
+                }
+
                 lock (_guard)
                 {
                     // Only one monitor thread is started while the run flag is set; a second call

@@ -96,6 +96,13 @@ namespace SelleMex.Tests
             Assert.Equal("Virtual card reader", reader.CardReaderTypeName);
             Assert.Contains(reader.CardReaderName, reader.HardwareProperties.Values);
 
+            // A restart right after a stop runs one monitor thread again, not two side by side.
+            Assert.Equal(CommonReturnCode.COMMON_SUCCESS, monitor.StopCardReaderMonitor());
+            Assert.Equal(CommonReturnCode.COMMON_SUCCESS, monitor.StartCardReaderMonitor(monitorType));
+            Assert.True(WaitFor(() => ActiveNames(monitor).SequenceEqual(LiveCard.ReaderNames)));
+            Thread.Sleep(1000);
+            Assert.Equal(LiveCard.ReaderNames, ActiveNames(monitor));
+
             Assert.Equal(CommonReturnCode.COMMON_SUCCESS, monitor.StopCardReaderMonitor());
             Assert.Equal(CommonReturnCode.COMMON_SUCCESS, monitor.WaitForCardReaderMonitor());
             Assert.False(monitor.isMonitorThreadRunning);
@@ -218,22 +225,53 @@ namespace SelleMex.Tests
             card.OnCardReadWriteStatusChanged += (state, info) => changed.Add(state);
             card.OnCardReadWriteStatusInfo += (state, info) => infoCount++;
             foreach (var state in new[] { SmartCardReadWriteState.ACTIVEREAD, SmartCardReadWriteState.ACTIVEWRITE,
-                                          SmartCardReadWriteState.INACTIVE, SmartCardReadWriteState.INACTIVE })
+                                          SmartCardReadWriteState.INACTIVE, SmartCardReadWriteState.INACTIVE,
+                                          // NOCARD ends the open read; its late INACTIVE leaves the next read a first one.
+                                          SmartCardReadWriteState.ACTIVEREAD, SmartCardReadWriteState.NOCARD,
+                                          SmartCardReadWriteState.INACTIVE, SmartCardReadWriteState.ACTIVEREAD })
             {
                 card.RaiseOnReadWriteInfoEvent(state, "rw");
             }
-            Assert.Equal(4, infoCount);
-            Assert.Equal(new[] { SmartCardReadWriteState.ACTIVEREAD, SmartCardReadWriteState.INACTIVE }, changed);
+            Assert.Equal(8, infoCount);
+            Assert.Equal(new[] { SmartCardReadWriteState.ACTIVEREAD, SmartCardReadWriteState.INACTIVE, SmartCardReadWriteState.ACTIVEREAD,
+                                 SmartCardReadWriteState.NOCARD, SmartCardReadWriteState.ACTIVEREAD }, changed);
 
             Assert.Equal(CommonReturnCode.OK, card.StartWorkerThread());
             Assert.Equal(CommonReturnCode.ERROR_ALREADY_EXISTS, card.StartWorkerThread());
             Assert.Equal(CommonReturnCode.OK, card.StopWorkerThread());
             Assert.Equal(CommonReturnCode.OK, card.WaitForWorkerStop());
 
+            // Dispose after a stop waits for a worker that is still finishing with the card.
+            var lingering = new LingeringWorkerCard(card.AssociatedCardReaderAttributes);
+            Assert.Equal(CommonReturnCode.OK, lingering.StartWorkerThread());
+            Assert.Equal(CommonReturnCode.OK, lingering.StopWorkerThread());
+            lingering.Dispose();
+            Assert.True(lingering.WorkerFoundCardConnected);
+
             Assert.Equal(SCardFunctionReturnCodes.SCARD_S_SUCCESS, WinSCard.SCardGetATR(hCard, out _));
             card.Dispose();
             Assert.Equal(SCardFunctionReturnCodes.SCARD_E_INVALID_HANDLE, WinSCard.SCardGetATR(hCard, out _));
             Assert.Equal(CommonReturnCode.ERROR_NO_THREAD, card.ResetSmartCard(SCardDisposition.SCARD_LEAVE_CARD));
+        }
+
+        /// <summary>A card whose worker, once told to stop, still reads the card for a moment before it ends.</summary>
+        private sealed class LingeringWorkerCard : AgnosticSmartCard
+        {
+            public volatile bool WorkerFoundCardConnected;
+
+            public LingeringWorkerCard(SCardReaderAttribs attribs) : base(attribs)
+            {
+            }
+
+            protected override void OnStartWorkerThread()
+            {
+                while (_workerRunning)
+                {
+                    Thread.Sleep(10);
+                }
+                Thread.Sleep(300);
+                WorkerFoundCardConnected = WinSCard.SCardGetATR(_hCardContext, out _) == SCardFunctionReturnCodes.SCARD_S_SUCCESS;
+            }
         }
     }
 }
