@@ -7,7 +7,6 @@ using System.Security.Cryptography.X509Certificates;
 using HSPKCS11Wrapper;
 using HSPKCS11Utils;
 using HSWinSCard;
-using PrilaRaProcessor;
 using SmartCardInfo;
 
 namespace SelleMex

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using HSWinSCard;
-using PrilaRaProcessor;
 using HSUtils;
 using System.Security.Cryptography.X509Certificates;
 using SmartCardInfo;

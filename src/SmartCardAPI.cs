@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using HSPKCS11Wrapper;
 using HSWinSCard;
 using HSWinSCardUtils;
-using PrilaRaProcessor;
 using HSUtils;
 using System.Security.Cryptography.X509Certificates;
 using SmartCardInfo;

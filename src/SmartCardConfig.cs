@@ -1,8 +1,6 @@
 using HSPKCS11Utils;
 using HSPKCS11Wrapper;
-using HSSmartCardEnumerationAPI;
 using HSSmartCardRegistryXML;
-using HSSmartCardTxRxAPI;
 using HSUtils;
 using NLog;
 using SmartCardAccessProviders;

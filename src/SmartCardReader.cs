@@ -1,4 +1,3 @@
-using HSSmartCardRegistryXML.SmartCardDB.PIVCIV;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -11,8 +10,6 @@ using HSUtils;
 using static HSWinSCard.WinSCard;
 using HSPIVAPIWrapper;
 using HSPKCS11Wrapper;
-using S = SelleMex.SmartCardSpec;
-using STR = SelleMex.SmartCardStrings;
 
 namespace SelleMex
 {
