@@ -151,11 +151,11 @@ namespace SelleMex
         /// NOTE: when this method is called and a exception has occurred in this method, ensure the generated exception details pertaining to the exception
         /// and any additional details in how to resolve the issue is built inside the exception message.
         /// </summary>
-        /// <param name="instanceArgumtents">instance arguments</param>
+        /// <param name="instanceArguments">instance arguments</param>
         /// <returns></returns>
-        public CommonReturnCode InitializeProcessor(Dictionary<string, string> instanceArgumtents)
+        public CommonReturnCode InitializeProcessor(Dictionary<string, string> instanceArguments)
         {
-            CommonReturnCode ck_RV = CommonReturnCode.SC_OK;
+            CommonReturnCode commonRV = CommonReturnCode.SC_OK;
             PKCS11ReturnCode p11RV = PKCS11ReturnCode.CKR_OK;
             P11SupportedCard tmpSupportedCard = null;
 
@@ -163,7 +163,7 @@ namespace SelleMex
             {
                 // If the DLL entry or its Tag is null, no processor is created and _p11ccproc
                 // stays null. The handler then receives null at the next call.
-                _p11ccproc = (IP11CardContentProcessor)((ISCardProcessorPlugin)_SCardDLLEntry?.Tag)?.GetProcessorInstance(instanceArgumtents, null);
+                _p11ccproc = (IP11CardContentProcessor)((ISCardProcessorPlugin)_SCardDLLEntry?.Tag)?.GetProcessorInstance(instanceArguments, null);
                 _P11CSPKeyContHndlr = new P11CSPKeyContainerHandler();
 
                 p11RV = _P11CSPKeyContHndlr.Initialize(_p11ccproc);
@@ -207,10 +207,10 @@ namespace SelleMex
 
                 // The supported card is built only after Cryptoki is initialized, because
                 // BuildP11SupportedCard rejects a wrapper that is not initialized.
-                ck_RV = BuildP11SupportedCard(_cardReaderAttribs.CardReaderName, _P11Wrapper, _cardReaderAttribs, _SCardInfoAssoc.SmartCardInformation, _SCardDLLEntry, out tmpSupportedCard);
-                if (ck_RV != CommonReturnCode.SC_OK)
+                commonRV = BuildP11SupportedCard(_cardReaderAttribs.CardReaderName, _P11Wrapper, _cardReaderAttribs, _SCardInfoAssoc.SmartCardInformation, _SCardDLLEntry, out tmpSupportedCard);
+                if (commonRV != CommonReturnCode.SC_OK)
                 {
-                    throw new CommonException("buildP11SupprotedCard failed", ck_RV);
+                    throw new CommonException("buildP11SupprotedCard failed", commonRV);
                 }
 
                 // The field is assigned only on success, so a failed call leaves any earlier
@@ -225,13 +225,13 @@ namespace SelleMex
                 // the generic branch and lose their return code.
                 if (e.GetType() == typeof(PKCS11Exception))
                 {
-                    ck_RV = PKCS11Utilities.PKCS11ReturnCodeToCommonReturnCode((e as PKCS11Exception).returnCode);
+                    commonRV = PKCS11Utilities.PKCS11ReturnCodeToCommonReturnCode((e as PKCS11Exception).returnCode);
                     msgStr = "PKCS11 Exception occurred: " + e.Message;
                 }
                 else if (e.GetType() == typeof(CommonException))
                 {
                     msgStr = "Common Exception occurred: " + e.Message;
-                    ck_RV = (e as CommonException).returnCode;
+                    commonRV = (e as CommonException).returnCode;
                 }
                 else
                 {
@@ -240,15 +240,15 @@ namespace SelleMex
 
                 // A failure must never be reported as SC_OK, so any unmapped failure becomes the
                 // generic card-type mapping error.
-                if (ck_RV == CommonReturnCode.SC_OK)
+                if (commonRV == CommonReturnCode.SC_OK)
                 {
-                    ck_RV = CommonReturnCode.SC_E_PROCESSORFAILMAPCARDTYPE;
+                    commonRV = CommonReturnCode.SC_E_PROCESSORFAILMAPCARDTYPE;
                 }
 
                 NLog.LogManager.GetCurrentClassLogger()?.Warn(msgStr);
             }
 
-            return ck_RV;
+            return commonRV;
         }
 
         /// <summary>
@@ -575,7 +575,7 @@ namespace SelleMex
                 options.supportedCard = _P11SupportedCard;
                 options.flags = P11ActionFlags.NO_ADMIN_LOGIN | P11ActionFlags.NO_USER_LOGIN;
 
-                p11RV = PKCS11Utilities.ExecuteP11Action(options, null, EXECCmd_getAllAssociatedCardContentEntries);
+                p11RV = PKCS11Utilities.ExecuteP11Action(options, null, EXECCmd_GetX509CertificateByAssociationLabel);
                 if (p11RV != PKCS11ReturnCode.CKR_OK)
                 {
                     throw new PKCS11Exception("P11 Action for 'GetX509CertificateByAssociationLabel' failed", p11RV);
@@ -610,7 +610,7 @@ namespace SelleMex
 
             return p11RV;
 
-            PKCS11ReturnCode EXECCmd_getAllAssociatedCardContentEntries(P11ActionRequestResponse options, P11SupportedCard supportedCard, ref uint session, Object arguments)
+            PKCS11ReturnCode EXECCmd_GetX509CertificateByAssociationLabel(P11ActionRequestResponse options, P11SupportedCard supportedCard, ref uint session, Object arguments)
             {
                 PKCS11ReturnCode methodRV = PKCS11ReturnCode.CKR_OK;
                 IP11CardContentEntry cardContentEntry = null;
@@ -690,7 +690,7 @@ namespace SelleMex
                 options.supportedCard = _P11SupportedCard;
                 options.flags = P11ActionFlags.NO_ADMIN_LOGIN | P11ActionFlags.NO_USER_LOGIN;
 
-                p11RV = PKCS11Utilities.ExecuteP11Action(options, null, EXECCmd_getAllAssociatedCardContentEntries);
+                p11RV = PKCS11Utilities.ExecuteP11Action(options, null, EXECCmd_GetX509CertificateByAssociationLabel);
                 if (p11RV != PKCS11ReturnCode.CKR_OK)
                 {
                     throw new PKCS11Exception("P11 Action for 'GetX509CertificateByAssociationLabel' failed", p11RV);
@@ -725,7 +725,7 @@ namespace SelleMex
 
             return p11RV;
 
-            PKCS11ReturnCode EXECCmd_getAllAssociatedCardContentEntries(P11ActionRequestResponse options, P11SupportedCard supportedCard, ref uint session, Object arguments)
+            PKCS11ReturnCode EXECCmd_GetX509CertificateByAssociationLabel(P11ActionRequestResponse options, P11SupportedCard supportedCard, ref uint session, Object arguments)
             {
                 PKCS11ReturnCode methodRV = PKCS11ReturnCode.CKR_OK;
                 IP11CardContentEntry cardContentEntry = null;
@@ -991,7 +991,7 @@ namespace SelleMex
                 options.pin = userPin;
                 options.pinType = CK_USER_TYPE.CKU_USER;
                 
-                p11RV = PKCS11Utilities.ExecuteP11Action(options, null, EXECCmd_deleteAllAssociatedCardContentEntries);
+                p11RV = PKCS11Utilities.ExecuteP11Action(options, null, EXECCmd_DeleteAssociatedCardContentEntry);
                 // A label that matches no entry returns SC_P11_E_FILE_NOT_FOUND rather than
                 // raising an error.
                 if ((p11RV != PKCS11ReturnCode.CKR_OK) && (p11RV != PKCS11ReturnCode.SC_P11_E_FILE_NOT_FOUND))
@@ -1023,7 +1023,7 @@ namespace SelleMex
 
             return p11RV;
 
-            PKCS11ReturnCode EXECCmd_deleteAllAssociatedCardContentEntries(P11ActionRequestResponse options, P11SupportedCard supportedCard, ref uint session, Object arguments)
+            PKCS11ReturnCode EXECCmd_DeleteAssociatedCardContentEntry(P11ActionRequestResponse options, P11SupportedCard supportedCard, ref uint session, Object arguments)
             {
                 PKCS11ReturnCode methodRV = PKCS11ReturnCode.CKR_OK;
 
@@ -1558,7 +1558,7 @@ namespace SelleMex
         protected CommonReturnCode BuildP11SupportedCard(string readerName, PKCS11Wrapper wrapper, SCardReaderAttribs cardReaderAttribs, SCardInfo cardInfo, SmartCardDLLEntry dllEntry, out P11SupportedCard outSupportedCard)
         {
             PKCS11ReturnCode p11RV = PKCS11ReturnCode.CKR_OK;
-            CommonReturnCode ck_RV = CommonReturnCode.SC_OK;
+            CommonReturnCode commonRV = CommonReturnCode.SC_OK;
             SmartCardConfigContainer configContainer = null;
             P11SupportedCard supportedCard = null;
 
@@ -1622,21 +1622,21 @@ namespace SelleMex
 
                 if (e.GetType() == typeof(SCardException))
                 {
-                    ck_RV = (e as CommonException).returnCode;
+                    commonRV = (e as CommonException).returnCode;
                     msgStr = "Common Exception occurred: " + e.Message;
                 }
                 else if (e.GetType() == typeof(HSPKCS11Wrapper.PKCS11Exception))
                 {
                     // Every PKCS#11 failure here collapses to one common code. The specific
                     // PKCS#11 code survives only in the log message.
-                    ck_RV = CommonReturnCode.SC_E_PROCESSORFAILMAPCARDTYPE;
+                    commonRV = CommonReturnCode.SC_E_PROCESSORFAILMAPCARDTYPE;
                     msgStr = "PKCS#11 Exception occurred: " + e.Message;
                 }
                 else
                 {
-                    if (ck_RV == CommonReturnCode.SC_OK)
+                    if (commonRV == CommonReturnCode.SC_OK)
                     {
-                        ck_RV = CommonReturnCode.SC_E_PROCESSORFAILMAPCARDTYPE;
+                        commonRV = CommonReturnCode.SC_E_PROCESSORFAILMAPCARDTYPE;
                     }
 
                     msgStr = "Exception occurred: " + e.Message + ".";
@@ -1649,7 +1649,7 @@ namespace SelleMex
                 outSupportedCard = supportedCard;
             }
 
-            return ck_RV;
+            return commonRV;
         }
     }
 }

@@ -723,13 +723,13 @@ namespace SelleMex
 
                 if (this._SCardDLLEntry.ProviderType == SmartCardAccessProviders.SCardInterfaceProviderType.SMARTCARD_PROCESSOR_MIDDLEWARE)
                 {
-                    CMSCertificateType keyType = CMSCertificateType.CMS_CERT_TYPE_NONE;
+                    CMSCertificateType cmsCertType = CMSCertificateType.CMS_CERT_TYPE_NONE;
                     // Only the two RSA pair types map to middleware certificate types. Any other
                     // type is rejected as INVALID_OPERATION.
                     if (keyPairType == SmartCardKeyPairType.SCARD_KEY_PAIR_TYPE_RSA_1024_2048_SIGNATURE)
-                        keyType = CMSCertificateType.CMS_CERT_TYPE_CARD_HOLDER;
+                        cmsCertType = CMSCertificateType.CMS_CERT_TYPE_CARD_HOLDER;
                     else if (keyPairType == SmartCardKeyPairType.SCARD_KEY_PAIR_TYPE_RSA_1024_2048_KEY_MANAGEMENT)
-                        keyType = CMSCertificateType.CMS_CERT_TYPE_CARD_ENCRYPTION;
+                        cmsCertType = CMSCertificateType.CMS_CERT_TYPE_CARD_ENCRYPTION;
                     else
                         throw new CommonException("Can not determine the required RSA Key Pair type for middleware processor",
                                                   CommonReturnCode.INVALID_OPERATION);
@@ -737,7 +737,7 @@ namespace SelleMex
                     returnCode = (this._processor as ISCardMiddlewareProcessor).CreateKeyPairAndCSR(_cardReaderAttribs.CardReaderName,
                                                                                                     associationLabel,
                                                                                                     userPin,
-                                                                                                    keyType,
+                                                                                                    cmsCertType,
                                                                                                     keySize,
                                                                                                     CDN,
                                                                                                     out generatedCSR);
@@ -2507,7 +2507,7 @@ namespace SelleMex
         {
             CommonReturnCode returnCode = CommonReturnCode.OK;
             string lockPin = string.Empty;
-            bool isPinUnique = true;
+            bool pinNotYetLocked = true;
             try
             {
                 if (!this._isValid)
@@ -2528,20 +2528,20 @@ namespace SelleMex
                     {
                         // Each pass generates a fresh random PIN and sends it to the middleware
                         // lock call. A PIN_INCORRECT result means the attempt was spent, so the
-                        // loop tries again with a new PIN. A FALSE result clears isPinUnique and
+                        // loop tries again with a new PIN. A FALSE result clears pinNotYetLocked and
                         // ends the loop. Any other code aborts through the catch block.
                         this.RandomPinGeneration(out lockPin, this._SCardInfo.Category == SCardCategory.ALL_3_0);
                         returnCode = (this._processor as ISCardMiddlewareProcessor).LockSmartCard(_cardReaderAttribs.CardReaderName,
                                                                                                   lockPin);
                         if (returnCode == CommonReturnCode.FALSE)
-                            isPinUnique = false;
+                            pinNotYetLocked = false;
                         else
                         {
                             if (returnCode != CommonReturnCode.PIN_INCORRECT)
                                 throw new CommonException("Failed to successfully execute Middleware method 'LockSmartCard'",
                                                           returnCode);
                         }
-                    } while (isPinUnique);
+                    } while (pinNotYetLocked);
 
                     returnCode = CommonReturnCode.OK;
                 }
@@ -2555,14 +2555,14 @@ namespace SelleMex
                         this.RandomPinGeneration(out lockPin, this._SCardInfo.Category == SCardCategory.ALL_3_0);
                         PKCS11ReturnCode p11ReturnCode = (this._processor as IAGSCardP11Wrapper).LockSmartCardUserPin(lockPin);
                         if (p11ReturnCode == PKCS11ReturnCode.CKR_PIN_LOCKED)
-                            isPinUnique = false;
+                            pinNotYetLocked = false;
                         else
                         {
                             if (p11ReturnCode != PKCS11ReturnCode.CKR_PIN_INVALID)
                                 throw new PKCS11Exception("Failed to successfully execute PKCS11 CSP Processor method 'LockSmartCardUserPin'",
                                                           p11ReturnCode);
                         }
-                    } while (isPinUnique);
+                    } while (pinNotYetLocked);
 
                     returnCode = CommonReturnCode.OK;
                 }
@@ -2592,7 +2592,7 @@ namespace SelleMex
         /// </summary>
         protected override SmartCardContentValidity OnCheckContentValidity()
         {
-            SmartCardContentValidity contentValidty = SmartCardContentValidity.INVALID;
+            SmartCardContentValidity contentValidity = SmartCardContentValidity.INVALID;
             try
             {
                 if (!this._isValid)
@@ -2601,21 +2601,21 @@ namespace SelleMex
                 if (this._SCardDLLEntry.ProviderType == SmartCardAccessProviders.SCardInterfaceProviderType.SMARTCARD_PROCESSOR_MIDDLEWARE)
                 {
                     List<HSKEYCONTINFO> aliasList = null;
-                    contentValidty = (this._processor as ISCardMiddlewareProcessor).CheckSmartCardContentValidity(_cardReaderAttribs.CardReaderName,
+                    contentValidity = (this._processor as ISCardMiddlewareProcessor).CheckSmartCardContentValidity(_cardReaderAttribs.CardReaderName,
                                                                                                                   out aliasList);
-                    if (contentValidty == SmartCardContentValidity.ERROR)
+                    if (contentValidity == SmartCardContentValidity.ERROR)
                         throw new CommonException("Failed to successfully execute Middleware method 'CheckSmartCardContentValidity'",
                                                   CommonReturnCode.INVALID_OPERATION);
 
                 }
                 else if (this._SCardDLLEntry.ProviderType == SmartCardAccessProviders.SCardInterfaceProviderType.SMARTCARD_PROCESSOR_PKCS11CSP)
                 {
-                    contentValidty = SmartCardContentValidity.UNSUPPORTED;
+                    contentValidity = SmartCardContentValidity.UNSUPPORTED;
                 }
                 else if (this._SCardDLLEntry.ProviderType == SmartCardAccessProviders.SCardInterfaceProviderType.SMARTCARD_PROCESSOR_CIVAPI)
                 {
-                    contentValidty = (this._processor as ICIVAPISmartCardProcessor).ValidateCardContent(_cardReaderAttribs.CardReaderName);
-                    if (contentValidty == SmartCardContentValidity.ERROR)
+                    contentValidity = (this._processor as ICIVAPISmartCardProcessor).ValidateCardContent(_cardReaderAttribs.CardReaderName);
+                    if (contentValidity == SmartCardContentValidity.ERROR)
                         throw new CommonException("Failed to successfully execute CIVAPI Processor method 'ValidateCardContent'",
                                                   CommonReturnCode.INVALID_OPERATION);
                 }
@@ -2632,9 +2632,9 @@ namespace SelleMex
                 {
                     logMsg = "Common Exception occurred: " + ex.Message;
                     if ((ex as CommonException).returnCode == CommonReturnCode.NOT_IMPLEMENTED)
-                        contentValidty = SmartCardContentValidity.UNSUPPORTED;
+                        contentValidity = SmartCardContentValidity.UNSUPPORTED;
                     else
-                        contentValidty = SmartCardContentValidity.ERROR;
+                        contentValidity = SmartCardContentValidity.ERROR;
                 }
                 else if (ex.GetType() == typeof(PKCS11Exception))
                 {
@@ -2646,13 +2646,13 @@ namespace SelleMex
                 }
 
                 // Makes sure a failure never reports VALID.
-                if (contentValidty == SmartCardContentValidity.VALID)
-                    contentValidty = SmartCardContentValidity.ERROR;
+                if (contentValidity == SmartCardContentValidity.VALID)
+                    contentValidity = SmartCardContentValidity.ERROR;
 
                 LogManager.GetCurrentClassLogger()?.Error(logMsg);
             }
 
-            return contentValidty;
+            return contentValidity;
         }
 
         /// <summary>

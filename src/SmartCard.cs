@@ -908,7 +908,7 @@ namespace SelleMex
         {
             var returnCode = CommonReturnCode.OK;
 
-            List<string> associationLables = null;
+            List<string> associationLabels = null;
 
             IAppletInfo currentAppletInfo = null;
 
@@ -922,7 +922,7 @@ namespace SelleMex
                     throw new CommonException("Failed to obtain active Smart Card Applet", returnCode);
                 }
 
-                returnCode = OnEnumerateAssociatedAppletContent(out associationLables);
+                returnCode = OnEnumerateAssociatedAppletContent(out associationLabels);
                 // CKR_TOKEN_NOT_RECOGNIZED is returned as it is, not as an error. The label list
                 // is then whatever the override left, possibly null.
                 if (returnCode != CommonReturnCode.OK &&
@@ -935,7 +935,7 @@ namespace SelleMex
             catch (Exception e)
             {
                 string msg = string.Empty;
-                associationLables = null;
+                associationLabels = null;
 
                 if (e.GetType() == typeof(HSUtils.CommonException))
                 {
@@ -955,7 +955,7 @@ namespace SelleMex
             }
             finally
             {
-                outAssociationLabels = associationLables;
+                outAssociationLabels = associationLabels;
             }
 
             return returnCode;
@@ -965,7 +965,7 @@ namespace SelleMex
         {
             var returnCode = CommonReturnCode.OK;
 
-            List<string> associationLables = null;
+            List<string> associationLabels = null;
 
             List<KeyValuePair<IAppletInfo, List<string >>> appletAssociationLabels = null;
             IAppletInfo savedAppletInfo = null;
@@ -995,7 +995,7 @@ namespace SelleMex
                         throw new CommonException("Failed to set active Smart Card Applet to '" + item.Name + "'", returnCode);
                     }
 
-                    returnCode = EnumerateAssociatedAppletContent(out associationLables);
+                    returnCode = EnumerateAssociatedAppletContent(out associationLabels);
                     if (returnCode != CommonReturnCode.OK &&
                         returnCode != CommonReturnCode.CKR_TOKEN_NOT_RECOGNIZED)
                     {
@@ -1026,7 +1026,7 @@ namespace SelleMex
 
                     // An unrecognized applet still gets an entry. It is paired with whatever label
                     // list the enumeration left, which may be null.
-                    appletAssociationLabels.Add(new KeyValuePair<IAppletInfo, List<string >>(item, associationLables));
+                    appletAssociationLabels.Add(new KeyValuePair<IAppletInfo, List<string >>(item, associationLabels));
                 }
     
             }

@@ -23,7 +23,7 @@ namespace SelleMex
         private IntPtr _hContext = IntPtr.Zero;
         private IntPtr _hCardContext = IntPtr.Zero;
         protected OnCreateSmartCardDelegate _onCreateSmartCard = null;
-        private SCardPreferredProtocols _preferredProtol = SCardPreferredProtocols.SCARD_PROTOCOL_T0
+        private SCardPreferredProtocols _preferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_T0
                                                 | SCardPreferredProtocols.SCARD_PROTOCOL_T1
                                                 | SCardPreferredProtocols.SCARD_PROTOCOL_RAW;
         private SCardPreferredProtocols _activeProtocol = 0;
@@ -428,7 +428,7 @@ namespace SelleMex
 
                 // Shared mode with T0, T1 or RAW allowed; the protocol the driver chooses is kept
                 // in _activeProtocol.
-                scardRc = SCardConnect(_hContext, this.CardReaderName, SCardShareMode.SCARD_SHARE_SHARED, _preferredProtol, out _hCardContext, out activeProtocol);
+                scardRc = SCardConnect(_hContext, this.CardReaderName, SCardShareMode.SCARD_SHARE_SHARED, _preferredProtocols, out _hCardContext, out activeProtocol);
                 if (scardRc != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
                     return scardRc;

@@ -267,7 +267,7 @@ namespace SelleMex
             List<string> detectedReaderNames = null;
             List<string> ignoredReaderNames = null;
             var tmpStr = (string)null;
-            var reEstContext = false;
+            var contextValidationPerformed = false;
             var lastState = (uint)0;
             SmartCardReader tmpCrdRdr;
 
@@ -282,7 +282,7 @@ namespace SelleMex
                 while (_thrdRdrRunThread == true)
                 {
                     scardStatusResult = WinSCard.SCardManageContextValidityAndEstablishment(ref _hSCardContext,
-                                                                                ref reEstContext,
+                                                                                ref contextValidationPerformed,
                                                                                 1 | 2,
                                                                                 10000);
                     if (scardStatusResult != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
@@ -322,7 +322,7 @@ namespace SelleMex
                             // Clearing the flag before looping back makes the next context check
                             // establish a new context rather than keep one bound to a stopped
                             // service.
-                            reEstContext = false;
+                            contextValidationPerformed = false;
                             continue;
                         }
                     }
