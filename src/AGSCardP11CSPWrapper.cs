@@ -47,7 +47,7 @@ namespace SelleMex
             get
             {
                 // Reports false when no processor has been created yet.
-                return (_p11ccproc?.ReadOnly ?? false) ? true : false;
+                return _p11ccproc?.ReadOnly ?? false;
             }
         }
 
@@ -94,7 +94,7 @@ namespace SelleMex
                 {
                     // Reports 0, meaning no flags, while no processor exists. Setting the flags
                     // before initialization is silently ignored.
-                    return (SCardProcessorFlags)((_p11ccproc != null) ? _p11ccproc.ProcessorFlags : 0);
+                    return (_p11ccproc != null) ? _p11ccproc.ProcessorFlags : SCardProcessorFlags.NONE;
                 }
             }
 

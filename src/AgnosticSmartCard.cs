@@ -1043,7 +1043,7 @@ namespace SelleMex
                     // The card must already list content. An empty list, or an enumeration that
                     // returns anything other than OK, aborts with the enumeration's code.
                     returnCode = this.OnEnumerateAssociatedAppletContent(out List<string> outAssociationLabels);
-                    if (returnCode != CommonReturnCode.OK || outAssociationLabels == null || outAssociationLabels?.Count == 0)
+                    if (returnCode != CommonReturnCode.OK || outAssociationLabels == null || outAssociationLabels.Count == 0)
                         throw new CommonException("OnMoveReservedAssociatedContentToLive failed to find required card content",
                                                   returnCode);
 
@@ -1341,7 +1341,6 @@ namespace SelleMex
         {
             CommonReturnCode returnCode = CommonReturnCode.OK;
             byte[] certData = null;
-            string subject = string.Empty;
             X509Certificate2 cert = null;
             try
             {
@@ -2314,10 +2313,10 @@ namespace SelleMex
                 if (!this._isValid)
                     throw new CommonException("Agnostic Smart Card is not initialized", CommonReturnCode.NOT_INITIALIZED);
 
-                if (currentPin == null || (currentPin != null && currentPin.Length == 0))
+                if (currentPin == null || currentPin.Length == 0)
                     throw new CommonException("The currentPin argument is invalid", CommonReturnCode.ARGUMENT);
 
-                if (newPin == null || (newPin!=null && newPin.Length == 0))
+                if (newPin == null || newPin.Length == 0)
                     throw new CommonException("The newPin argument is invalid", CommonReturnCode.ARGUMENT);
 
                 if (this._processor.ReadOnly)
@@ -2445,10 +2444,10 @@ namespace SelleMex
                 if (!this._isValid)
                     throw new CommonException("Agnostic Smart Card is not initialized", CommonReturnCode.NOT_INITIALIZED);
 
-                if (adminPin==null || (adminPin != null && adminPin.Length == 0))
+                if (adminPin==null || adminPin.Length == 0)
                     throw new CommonException("The adminPin argument is invalid", CommonReturnCode.ARGUMENT);
 
-                if (unblockPin == null || (unblockPin != null && unblockPin.Length == 0))
+                if (unblockPin == null || unblockPin.Length == 0)
                     throw new CommonException("The unblockPin argument is invalid", CommonReturnCode.ARGUMENT);
 
                 if (this._processor.ReadOnly)

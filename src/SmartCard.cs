@@ -139,10 +139,7 @@ namespace SelleMex
                     if (_workerThread != null)
                     {
                         _workerRunning = false;
-                        if (_workerThread != null)
-                        {
-                            _workerThread.Join();
-                        }
+                        _workerThread.Join();
                         _workerRunning = false;
                     }
                 }
@@ -613,7 +610,7 @@ namespace SelleMex
                     throw new CommonException("Smart Card Context not initialized", CommonReturnCode.ERROR_NO_THREAD);
                 }
 
-                SCardFunctionReturnCodes scardRet = WinSCard.SCardReconnect(_hCardContext, SCardShareMode.SCARD_SHARE_SHARED, 3, (UInt32)operation, out activeProtocol);
+                SCardFunctionReturnCodes scardRet = WinSCard.SCardReconnect(_hCardContext, SCardShareMode.SCARD_SHARE_SHARED, (UInt32)(SCardPreferredProtocols.T0 | SCardPreferredProtocols.T1), (UInt32)operation, out activeProtocol);
                 // A failed reconnect is only logged. The attributes are still refreshed and
                 // OnCardReset is still raised, and the call returns RETURN_SCARD_ERROR.
                 if (scardRet != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
@@ -1058,13 +1055,11 @@ namespace SelleMex
                 outAppletAssociationLabels = appletAssociationLabels;
                 if (savedAppletInfo != null)
                 {
-                    CommonReturnCode tmpCode = CommonReturnCode.OK;
-
-                    tmpCode = SetActiveApplet(savedAppletInfo);
+                    CommonReturnCode tmpCode = SetActiveApplet(savedAppletInfo);
                     if (tmpCode != CommonReturnCode.OK)
                     {
                         Logger logger = LogManager.GetCurrentClassLogger();
-                        logger?.Error(new CommonException("Failed to reset current applet to '" + savedAppletInfo.Name + "'")?.Message);
+                        logger?.Error("Failed to reset current applet to '" + savedAppletInfo.Name + "'");
                         // A failed restore replaces the code only when everything else succeeded,
                         // so the first real error is the one reported.
                         if (returnCode == CommonReturnCode.OK)
@@ -1099,7 +1094,7 @@ namespace SelleMex
 
                 // Zero, the unset enum value, is rejected. Any other value is passed on without a
                 // range check.
-                if (keyPairType == 0)
+                if (keyPairType == SmartCardKeyPairType.SCARD_KEY_PAIR_TYPE_NONE)
                 {
                     throw new CommonException("The keyPairType argument is invalid", CommonReturnCode.ERROR_INVALID_PARAMETER);
                 }
@@ -1116,7 +1111,7 @@ namespace SelleMex
                     throw new CommonException("The CDN argument is invalid", CommonReturnCode.ERROR_INVALID_PARAMETER);
                 }
               
-                if (format == 0)
+                if (format == CSRFormat.UNKNOWN)
                 {
                     throw new CommonException("The CSR format argument is invalid", CommonReturnCode.ERROR_INVALID_PARAMETER);
                 }
@@ -1268,13 +1263,11 @@ namespace SelleMex
                 // restore replaces the code only if everything else succeeded.
                 if (savedAppletInfo != null)
                 {
-                    CommonReturnCode tmpCode = CommonReturnCode.OK;
-
-                    tmpCode = SetActiveApplet(savedAppletInfo);
+                    CommonReturnCode tmpCode = SetActiveApplet(savedAppletInfo);
                     if (tmpCode != CommonReturnCode.OK)
                     {
                         Logger logger = LogManager.GetCurrentClassLogger();
-                        logger?.Error(new CommonException("Failed to reset current applet to '" + savedAppletInfo.Name + "'")?.Message);
+                        logger?.Error("Failed to reset current applet to '" + savedAppletInfo.Name + "'");
                         if (returnCode == CommonReturnCode.OK)
                         {
                             returnCode = tmpCode;
@@ -1392,7 +1385,7 @@ namespace SelleMex
                     throw new CommonException("The userPin argument is invalid", CommonReturnCode.ERROR_INVALID_PARAMETER);
                 }
 
-                if(certType == 0)
+                if(certType == SmartCardCertType.SCARD_CERT_NONE)
                 {
                     throw new CommonException("The certType argument is invalid", CommonReturnCode.ERROR_INVALID_PARAMETER);
                 }
@@ -1784,12 +1777,12 @@ namespace SelleMex
             {
                 // Only null or zero-length arrays are rejected. Unlike the string overload, a PIN
                 // of spaces or of zero bytes passes, and the bytes go to the override unchanged.
-                if(currentPin == null || (currentPin != null && currentPin.Length == 0))
+                if(currentPin == null || currentPin.Length == 0)
                 {
                     throw new CommonException("The currentPin argument is invalid", CommonReturnCode.ERROR_INVALID_PARAMETER);
                 }
 
-                if(newPin == null || (newPin != null && newPin.Length == 0))
+                if(newPin == null || newPin.Length == 0)
                 {
                     throw new CommonException("The newPin argument is invalid", CommonReturnCode.ERROR_INVALID_PARAMETER);
                 }
@@ -1878,12 +1871,12 @@ namespace SelleMex
             {
                 // Same rule as the byte form of ChangeAdminPin: only null or zero-length arrays
                 // are rejected.
-                if(adminPin == null || (adminPin != null && adminPin.Length == 0))
+                if(adminPin == null || adminPin.Length == 0)
                 {
                     throw new CommonException("The adminPin argument is invalid", CommonReturnCode.ERROR_INVALID_PARAMETER);
                 }
 
-                if(unblockPin == null || (unblockPin != null && unblockPin.Length == 0))
+                if(unblockPin == null || unblockPin.Length == 0)
                 {
                     throw new CommonException("The unblockPin argument is invalid", CommonReturnCode.ERROR_INVALID_PARAMETER);
                 }

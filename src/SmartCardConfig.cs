@@ -757,11 +757,11 @@ namespace SelleMex
                         scInfo.CardFeatures.ActiveAppletDefinition = scInfo.CardFeatures.AvailableAppletDefinitions.Find(
                             tmpAplt =>
                             {
-                                // Assumes the available list is an AppletDefinitions and every
-                                // item is an AssociatedSmartCardApplets. An item that is not would
+                                // Assumes every item is an AssociatedSmartCardApplets. An item that
+                                // is not would
                                 // raise NullReferenceException, which is reported as
                                 // UnexpectedException.
-                                var registryAppletDefinitions = scInfo.CardFeatures.AvailableAppletDefinitions as AppletDefinitions;
+                                var registryAppletDefinitions = scInfo.CardFeatures.AvailableAppletDefinitions;
                                 var tmpAssociatedApplets = tmpAplt as AssociatedSmartCardApplets;
                                 if (registryAppletDefinitions.PKCS11DefaultAppletDefinition == tmpAssociatedApplets.UniqueID)
                                 {
@@ -827,7 +827,7 @@ namespace SelleMex
                             if (si.CardFeatures.AvailableAppletDefinitions.Count != 1)
                             {
                                 var currActiveApplet = si.CardFeatures.ActiveAppletDefinition as AssociatedSmartCardApplets;
-                                var appletDefinitions = si.CardFeatures.AvailableAppletDefinitions as AppletDefinitions;
+                                var appletDefinitions = si.CardFeatures.AvailableAppletDefinitions;
 
                                 if (currActiveApplet == null || currActiveApplet.UniqueID != appletDefinitions.PKCS11DefaultAppletDefinition)
                                 {

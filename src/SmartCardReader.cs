@@ -26,7 +26,7 @@ namespace SelleMex
         private SCardPreferredProtocols _preferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_T0
                                                 | SCardPreferredProtocols.SCARD_PROTOCOL_T1
                                                 | SCardPreferredProtocols.SCARD_PROTOCOL_RAW;
-        private SCardPreferredProtocols _activeProtocol = 0;
+        private SCardPreferredProtocols _activeProtocol = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
         private event OnCardDectectedDelegate _onSmartCardDetected = null;
         private event OnCardRemovedDelegate _onSmartCardRemoved = null;
 
@@ -90,7 +90,7 @@ namespace SelleMex
         // Properties
         public string CardReaderName { get { return _cardReaderAttribs?.CardReaderName; } }
         public SCardReaderType CardReaderType
-        { get { if (_cardReaderAttribs != null) { return (SCardReaderType)_cardReaderAttribs.CrdRdrTypeID; } return 0; } }
+        { get { if (_cardReaderAttribs != null) { return (SCardReaderType)_cardReaderAttribs.CrdRdrTypeID; } return SCardReaderType.UNKNOWN; } }
         public string CardReaderTypeName { get { return (SCardReadTypeToString(_cardReaderType)); } }
 
         public bool HasCard
@@ -202,7 +202,7 @@ namespace SelleMex
         // Thread Monitoring Function
         protected void MonitorSmartCard()
         {
-            SCardFunctionReturnCodes rc = 0;
+            SCardFunctionReturnCodes rc = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
             bool contextValidationPerformed = false;
 
             try
@@ -213,7 +213,7 @@ namespace SelleMex
                 // A 100 ms wait keeps the loop checking _thrdRdrRunThread often, so a stop request
                 // takes effect within about one timeout. Each timeout also runs
                 // OnGetStatusChangeTimeout.
-                uint timeoutInMS = (uint)(100);
+                uint timeoutInMS = 100;
 
                 SCARD_READERSTATE[] readerState = new SCARD_READERSTATE[readerCount];
                 uint lastCardCallbackSCardState = 0;
@@ -233,7 +233,7 @@ namespace SelleMex
                     // Any failure here ends the thread, and the finally block releases the
                     // context.
                     rc = SCardManageContextValidityAndEstablishment(ref _hContext, ref contextValidationPerformed,
-                                                3, (uint)(10000/*SCARD_INFINITE*/));
+                                                3, 10000);
                     if (rc != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         NLog.LogManager.GetCurrentClassLogger()?.Warn("Failed to perform context validataion and establishment. Error code: " + WinSCard.WinScardErrorString(rc));
@@ -376,7 +376,7 @@ namespace SelleMex
 
         protected SCardFunctionReturnCodes OnGetStatusChangeTimeout()
         {
-            SCardFunctionReturnCodes rc = 0;
+            SCardFunctionReturnCodes rc = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
 
             try
             {
@@ -418,7 +418,7 @@ namespace SelleMex
         {
             CommonReturnCode genRc = CommonReturnCode.SCARD_S_SUCCESS;
             SCardFunctionReturnCodes scardRc = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
-            SCardPreferredProtocols activeProtocol = 0;
+            SCardPreferredProtocols activeProtocol = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
 
             try
             {
@@ -442,7 +442,6 @@ namespace SelleMex
                     NLog.LogManager.GetCurrentClassLogger()?.Debug("Creating Smart Card Object...");
                     try
                     {
-                        scardRc = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
                         // ATR and card details are refreshed from the new handle before the
                         // callback runs, so the factory receives current attributes for this card.
                         scardRc = _cardReaderAttribs.UpdateATRAndSCardInfo(_hCardContext);

@@ -266,9 +266,9 @@ namespace SelleMex
             List<string> activeReaderNames = null;
             List<string> detectedReaderNames = null;
             List<string> ignoredReaderNames = null;
-            var tmpStr = (string)null;
+            string tmpStr = null;
             var contextValidationPerformed = false;
-            var lastState = (uint)0;
+            uint lastState = 0;
             SmartCardReader tmpCrdRdr;
 
             try
@@ -283,7 +283,7 @@ namespace SelleMex
                 {
                     scardStatusResult = WinSCard.SCardManageContextValidityAndEstablishment(ref _hSCardContext,
                                                                                 ref contextValidationPerformed,
-                                                                                1 | 2,
+                                                                                3,
                                                                                 10000);
                     if (scardStatusResult != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
@@ -455,7 +455,7 @@ namespace SelleMex
             var retValue = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
             // A short wait keeps each call brief, so the monitor loop still checks its run flag
             // about every 100 ms.
-            var waitTimeout = (uint)100;
+            uint waitTimeout = 100;
 
             try
             {

@@ -47,12 +47,12 @@ namespace HSWinSCard
 
         private static SCardFunctionReturnCodes ToCode(nint rc)
         {
-            return (SCardFunctionReturnCodes)(uint)(long)rc;
+            return (SCardFunctionReturnCodes)(uint)rc;
         }
 
         public static SCardFunctionReturnCodes SCardEstablishContext(SCardScope dwScope, IntPtr pvReserved1, IntPtr pvReserved2, out IntPtr phContext)
         {
-            var rc = ToCode(Native.SCardEstablishContext((nuint)(uint)dwScope, pvReserved1, pvReserved2, out nint ctx));
+            var rc = ToCode(Native.SCardEstablishContext((uint)dwScope, pvReserved1, pvReserved2, out nint ctx));
             phContext = rc == SCardFunctionReturnCodes.SCARD_S_SUCCESS ? ctx : IntPtr.Zero;
             return rc;
         }
@@ -87,7 +87,7 @@ namespace HSWinSCard
         public static SCardFunctionReturnCodes SCardReconnect(IntPtr hCard, SCardShareMode dwShareMode, uint dwPreferredProtocols, uint dwInitialization, out IntPtr pdwActiveProtocol)
         {
             var rc = ToCode(Native.SCardReconnect(hCard, (uint)dwShareMode, dwPreferredProtocols, dwInitialization, out nuint proto));
-            pdwActiveProtocol = rc == SCardFunctionReturnCodes.SCARD_S_SUCCESS ? (IntPtr)(long)proto : IntPtr.Zero;
+            pdwActiveProtocol = rc == SCardFunctionReturnCodes.SCARD_S_SUCCESS ? (IntPtr)proto : IntPtr.Zero;
             return rc;
         }
 
