@@ -30,7 +30,7 @@ namespace SelleMex
         private IP11CardContentProcessor _p11ccproc;
 
         /// <summary>
-        /// Constructor for AGSCardP11CSPWrapper initalization with cardReaderAttribs, SmartCard AppletInfo, and SmartCardDLLEntry" provided
+        /// Constructor for AGSCardP11CSPWrapper initalization with cardReaderAttribs, SmartCardInfoAssociation, and SmartCardDLLEntry provided
         /// </summary>
         /// <param name="cardReaderAttribs">A provided SCardReaderAttribs</param>
         /// <param name="SCardInfoAssoc">A provided SmartCardInfo.SmartCardInfoAssociation</param>
@@ -52,10 +52,10 @@ namespace SelleMex
         }
 
         /// <summary>
-        /// Gets or sets the ISmartCardProcessor
+        /// Gets or sets the parent ISCardProcessorPlugin
         /// 
-        /// Gets the ISmartCardProcessor
-        /// Sets the ISmartCardProcessor
+        /// Gets the parent ISCardProcessorPlugin
+        /// Sets the parent ISCardProcessorPlugin
         /// </summary>
         public virtual ISCardProcessorPlugin Parent
         {
@@ -81,10 +81,10 @@ namespace SelleMex
         }
 
         /// <summary>
-        ///  Gets or sets the SmartCardProcessorFlags
+        ///  Gets or sets the SCardProcessorFlags
         /// 
-        /// Gets the SmartCardProcessorFlags
-        /// Sets the SmartCardProcessorFlags
+        /// Gets the SCardProcessorFlags
+        /// Sets the SCardProcessorFlags
         /// </summary>
         public virtual SCardProcessorFlags ProcessorFlags
         {
@@ -92,7 +92,7 @@ namespace SelleMex
             {
                 lock (_guard)
                 {
-                    // Reports 0, meaning no flags, while no processor exists. Setting the flags
+                    // Reports NONE while no processor exists. Setting the flags
                     // before initialization is silently ignored.
                     return (_p11ccproc != null) ? _p11ccproc.ProcessorFlags : SCardProcessorFlags.NONE;
                 }
@@ -146,7 +146,7 @@ namespace SelleMex
 
         /// <summary>
         /// Provides an ability to pass an optional arguments to the processor provided from a persisted storage (database or xml file for example). It is assumed that 
-        /// the values will vary depending upon the implementing ISmartCardProcessor and how the instanceArguments argument is useda
+        /// the values will vary depending upon the implementing processor and how the instanceArguments argument is useda
         /// 
         /// NOTE: when this method is called and a exception has occurred in this method, ensure the generated exception details pertaining to the exception
         /// and any additional details in how to resolve the issue is built inside the exception message.
@@ -286,9 +286,9 @@ namespace SelleMex
                 }
                 else
                 {
-                    // With several applets defined, the card itself is asked which one is active.
-                    // This needs InitializeProcessor to have set the handler and the supported
-                    // card.
+                    // With several applets defined, the handler reports the applet last set through
+                    // SetActiveApplet. This needs InitializeProcessor to have set the handler and
+                    // the supported card.
                     p11RV = _P11CSPKeyContHndlr.GetActiveApplet(_P11Wrapper,_P11SupportedCard.slotDetails.tokenDetails, out activeApplet);
                 }
             }
@@ -381,7 +381,7 @@ namespace SelleMex
         }
 
         /// <summary>
-        /// Returns the unique ID passed in at the time of the SmartCardProcessorDLLEntry construction
+        /// Returns the unique ID passed in at the time of the SmartCardDLLEntry construction
         /// </summary>
         public string DLLEntryUniqueID
         {
@@ -1159,7 +1159,7 @@ namespace SelleMex
                 options.pinType = CK_USER_TYPE.CKU_USER;
 
                 /*
-                 * Performs change user pin to the specified pin in p11oActionOptions*/
+                 * Changes the user pin from currentUserPin to newUserPin*/
                 p11RV = PKCS11Utilities.ExecuteP11Action(options, null, EXECCmd_ChangeSmartCardUserPin);
                 if (p11RV != PKCS11ReturnCode.CKR_OK)
                 {
@@ -1238,7 +1238,7 @@ namespace SelleMex
                 options.pin = currentAdminPin;
 
                 /*
-                 * Performs change admin pin to the specified pin in p11oActionOptions*/
+                 * Changes the admin pin from currentAdminPin to newAdminPin*/
                 p11RV = PKCS11Utilities.ExecuteP11Action(options, null, EXECCmd_ChangeSmartCardAdminPin);
                 if (p11RV != PKCS11ReturnCode.CKR_OK)
                 {
@@ -1598,7 +1598,7 @@ namespace SelleMex
                     throw new HSPKCS11Wrapper.PKCS11Exception("Smart Card DLL Entry argument is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
                 }
 
-                /*Contrain the smart card information in a SmartCardConfigContainer object to pass to the PKCS11 Wrapper to find and build supported card object*/
+                /*Contain the smart card information in a SmartCardConfigContainer object to pass to the slot lookup that builds the supported card object*/
                 configContainer = new SmartCardConfigContainer()
                 {
                     smartCardInfo = cardInfo,
@@ -1606,8 +1606,8 @@ namespace SelleMex
                     tag = cardReaderAttribs
                 };
 
-                // The slot is found by matching the reader name. The config container carries the
-                // card info, the DLL entry and the reader attributes for that lookup.
+                // The slot is found by matching the reader name; the lookup takes the config
+                // container but does not read it.
                 p11RV = PKCS11Utilities.GetP11SlotDetailsForTokenByCardReaderName(readerName, wrapper, configContainer, out supportedCard);
                 if (p11RV != PKCS11ReturnCode.CKR_OK)
                 {

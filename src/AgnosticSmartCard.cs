@@ -341,8 +341,8 @@ namespace SelleMex
                     }
                     else if (_SCardDLLEntry.ProviderType == SmartCardAccessProviders.SCardInterfaceProviderType.SMARTCARD_PROCESSOR_CIVAPI)
                     {
-                        // CIV processors have no applets, so GetActiveApplet below returns
-                        // NOT_IMPLEMENTED and Update stops with that code.
+                        // CIV processors cannot report an applet: if GetActiveApplet below has to ask
+                        // the processor, it gets NOT_IMPLEMENTED and Update stops with that code.
                         this._processor = (ICIVAPISmartCardProcessor)p.GetProcessorInstance();
                     }
 
@@ -638,7 +638,8 @@ namespace SelleMex
             byte[] refData = null;
             try
             {
-                // No _isValid check is made here, unlike the other operations.
+                // No _isValid check is made here, as in the card encryption and card
+                // authentication certificate lookups.
                 if (this._SCardDLLEntry.ProviderType == SmartCardAccessProviders.SCardInterfaceProviderType.SMARTCARD_PROCESSOR_CIVAPI)
                 {
                     PIVAPIReturnCode civReturnCode = (this._processor as ICIVAPISmartCardProcessor).GetCardContext(_cardReaderAttribs.CardReaderName, out refData);
@@ -1040,15 +1041,15 @@ namespace SelleMex
 
                 if (this._SCardDLLEntry.ProviderType == SmartCardAccessProviders.SCardInterfaceProviderType.SMARTCARD_PROCESSOR_CIVAPI)
                 {
-                    // The card must already list content. An empty list, or an enumeration that
-                    // returns anything other than OK, aborts with the enumeration's code.
+                    // The card must already list content. An enumeration that returns anything
+                    // other than OK aborts with that code; a null or empty list aborts with FAIL.
                     returnCode = this.OnEnumerateAssociatedAppletContent(out List<string> outAssociationLabels);
                     if (returnCode != CommonReturnCode.OK || outAssociationLabels == null || outAssociationLabels.Count == 0)
                         throw new CommonException("OnMoveReservedAssociatedContentToLive failed to find required card content",
                                                   returnCode);
 
-                    // The check passes when both labels "1A" and "1C" are present, or otherwise
-                    // when both reserved labels are present.
+                    // Both reserved labels, "1A" (CIV_RESERVED_27) and "1C" (CIV_RESERVED_29),
+                    // must be present; the inner test names the same two labels by their slots.
                     if ((!outAssociationLabels.Contains("1A")) ||
                         (!outAssociationLabels.Contains("1C")))
                     {

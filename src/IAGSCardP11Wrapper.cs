@@ -28,7 +28,7 @@ namespace SelleMex
         /// </summary>
         new SCardReaderAttribs CardReaderAttribs { get; set; }
         /// <summary>
-        /// These members are redeclared here so that calls through this interface return
+        /// These mirror the middleware processor members of the same names but return
         /// PKCS11ReturnCode.
         /// </summary>
         PKCS11ReturnCode GetActiveApplet(out IAppletInfo outActiveApplet);
@@ -55,7 +55,7 @@ namespace SelleMex
         PKCS11ReturnCode DeleteAssociatedCardContentEntry(string associationLabel, string userPin);
         PKCS11ReturnCode ImportCertificate(string associationLabel,string userPin, byte[] certData);
         /// <summary>
-        /// Retries is passed by reference, so the caller should set it before each call.
+        /// Retries is always overwritten: the attempts left as the token reports them, or -1 when none was reported.
         /// </summary>
         PKCS11ReturnCode VerifySmartCardPin(CK_USER_TYPE userType, string pinNumber, ref int retries);
         PKCS11ReturnCode ChangeSmartCardUserPin(string currentUserPin, string newUserPin);

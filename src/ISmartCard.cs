@@ -33,8 +33,8 @@ namespace SelleMex
         /// Before an update is performed, the API should confirm the Card is REALLY in the same state BEFORE any update (or generate cache clearance or other)
         /// The reason being is that the update only informs the API that it needs to inform the smart card to updates its status- and DOES not inform the Smart Card
         /// that the Smart Card Reader as a whole was reset, and such action will cause issues such as cache clearance issues prior to the initialization of the OS.
-        /// <returns><see cref="CommonReturnCode"/> return code</returns>
         /// </summary>
+        /// <returns><see cref="CommonReturnCode"/> return code</returns>
         CommonReturnCode Update();
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace SelleMex
         Boolean IsValid { get; }
 
         /// <summary>
-        /// Method to determine the current SmartCard reader the SmartCard m_object is associated with.
+        /// Method to determine the current SmartCard reader the SmartCard object is associated with.
         /// </summary>
         /// <returns>Name of the SmartCard Reader the SmartCard is associated with</returns>
         String SmartCardReaderName { get; }
@@ -63,7 +63,6 @@ namespace SelleMex
 
         /// <summary>
         /// Method to get the active applet for the current card/applet
-        /// After this method is complete, this method can be invoked via a call to GetActiveApplet()
         /// </summary>
         /// <param name="outAppletInfo"></param>
         /// <returns><see cref="CommonReturnCode"/></returns>
@@ -71,8 +70,7 @@ namespace SelleMex
 
         /// <summary>
         /// Method to set the capabilities of the card to the associated applet param
-        /// to work correctly, the applet passed in must be one of the <see cref="ISCardInfo.SupportedApplets"/>
-        /// After this method is complete, this method can be invoked via a call to SetActiveApplet()
+        /// to work correctly, the applet passed in must be one of the applets of <see cref="SCardFeatures.ActiveAppletDefinition"/>
         /// </summary>
         /// <param name="appletInfo"><see cref="IAppletInfo"/></param>
         /// <returns><see cref="CommonReturnCode"/></returns>
@@ -97,7 +95,7 @@ namespace SelleMex
         /// This can consist of the Initial Activation data,
         /// Serial number with their corresponding length and length of this return data (array entry 0 is number or entries returned)
         /// </summary>
-        /// <param name="referenceData">Out: Initial activation data in Unsigned 32 bit integers</param>
+        /// <param name="referenceData">Out: Initial activation data as a byte array</param>
         /// <returns><see cref="CommonReturnCode"/></returns>
         CommonReturnCode GetCardUniqueReferenceData(out byte[] referenceData);
 
@@ -126,7 +124,7 @@ namespace SelleMex
         /// <param name="keyPairType"> Key Pair Type</param>
         /// <param name="keySize">Key Size to be used for creating its asymmetric key pair</param>
         /// <param name="CDN">Certificate Distinguised Name- as a string seperated by separators: I.e. C=US, O=Org, CN=CompanyA</param>
-        /// <param name="format">Out: Format of the data (PKCS#10/BASE64)</param>
+        /// <param name="format">Format in which to return the CSR (PKCS#10/BASE64)</param>
         /// <param name="CSR">Out: Generated actual CSR</param>
         /// <returns><see cref="CommonReturnCode"/></returns>
         CommonReturnCode CreateKeyPairAndCSR(String associationLabel,
@@ -322,7 +320,7 @@ namespace SelleMex
         /// <summary>
         /// Method to unblock the user PIN by the specified admin PIN and an unblock code
         /// </summary>
-        /// <param name="adminPin">Current/Predefined User PIN</param>
+        /// <param name="adminPin">Current/Predefined Admin PIN</param>
         /// <param name="unblockPin">Unblock PIN</param>
         /// <returns><see cref="CommonReturnCode"/> return code</returns>
         CommonReturnCode UnblockUserPin(string adminPin, string unblockPin);
@@ -330,7 +328,7 @@ namespace SelleMex
         /// <summary>
         /// <see cref="UnblockUserPin(string, string)"/> but as array of unsigned characters
         /// </summary>
-        /// <param name="adminPin">Current/Predefined User PIN</param>
+        /// <param name="adminPin">Current/Predefined Admin PIN</param>
         /// <param name="unblockPin">Unblock PIN</param>
         /// <returns><see cref="CommonReturnCode"/> return code</returns>
         CommonReturnCode UnblockUserPin(byte[] adminPin, byte[] unblockPin);

@@ -233,7 +233,7 @@ namespace SelleMex
 
         /// <summary>
         /// Callback event when SmartCard has been detected by the SmartCardReader
-        /// Read/Write allowed- see SmartCardReader::SmartCardDetected method for implementation details
+        /// Read/Write allowed- see SmartCardReader::OnGetStatusChangeCardDetected method for implementation details
         /// </summary>
         event OnCardDectectedDelegate OnCardDetected;
 

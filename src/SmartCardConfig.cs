@@ -654,7 +654,7 @@ namespace SelleMex
 
 		/// <summary>
 		/// The try encloses the lock here, the reverse of the other methods. The event is therefore
-		/// raised after _guard is released, and only when every step succeeded.
+		/// raised after _guard is released, and is skipped only when a step throws.
 		/// </summary>
 		public static CommonReturnCode UpdateSmartCardPreferredInterfaceProviderByCardSeries(uint cardSeries, SCardInterfaceProviderType type)
 		{
@@ -799,7 +799,7 @@ namespace SelleMex
         }
 
         /// <summary>
-        /// For each registry entry of the series with more than one definition, selects the PKCS#11
+        /// For each registry entry of the series without exactly one definition, selects the PKCS#11
         /// default definition. Entries already on it are skipped. When no definition matches, the
         /// active definition becomes null.
         /// </summary>

@@ -381,7 +381,7 @@ namespace SelleMex
             try
             {
                 // There have been changes where we do not present a Smart Card eventhandling to the client for a non-normal card.
-                // This means that the card can be only accessed via direct wincard smart card api calls.  In order to avoid bad
+                // This means that the card can be only accessed via direct WinSCard smart card api calls.  In order to avoid bad
                 // card removal processing calling disconnect on already disconnected card context we must detect the removal of the card
                 // during a timeout event.
                 if (_activeSCard != null && _activeSCard.IsValid == false)
@@ -454,7 +454,7 @@ namespace SelleMex
                                 throw (new SCardException("Failed to create Smart Card object.", SCardFunctionReturnCodes.SCARD_F_INTERNAL_ERROR));
                             }
 
-                            // If the smart card is created successfully the hCardContent becomes contigent with it.
+                            // If the smart card is created successfully the _hCardContext handle becomes owned by it.
                             // so we attend to the smart card to do ths apropriate disconnect during fatal deinitialization.
                             _hCardContext = IntPtr.Zero;
 

@@ -5,7 +5,8 @@ namespace HSUtils
     public static class ByteArrayExtensions
     {
         /// <summary>
-        /// A copy of the array without any occurrence of the pattern; null when the source is null.
+        /// A copy of the array without any occurrence of the pattern; the source itself when it or the
+        /// pattern is null or the pattern is empty.
         /// </summary>
         public static byte[] FindAndRemoveAllMatchingSubArrays(this byte[] source, byte[] pattern)
         {

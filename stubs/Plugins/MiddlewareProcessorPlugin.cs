@@ -1,5 +1,5 @@
-// STAND-IN for a vendor smart-card middleware plug-in DLL (outside this product; see DESIGN.md
-// "What runs where"). It keeps each card's key containers, PINs and certificate cache in memory,
+// STAND-IN for a vendor smart-card middleware plug-in DLL (outside this product; see README.md
+// "Stand-ins (stubs/)"). It keeps each card's key containers, PINs and certificate cache in memory,
 // keyed by reader name, for the life of the process, and does the real work with
 // System.Security.Cryptography: RSA key pairs, PKCS#10 requests, certificate/key matching.
 using System;

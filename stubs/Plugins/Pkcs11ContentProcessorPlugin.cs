@@ -1,5 +1,5 @@
-// STAND-IN for a vendor PKCS#11 content-processor plug-in DLL (outside this product; see DESIGN.md
-// "What runs where"). It only hands on the card's PKCS#11 module, named by the registry setting
+// STAND-IN for a vendor PKCS#11 content-processor plug-in DLL (outside this product; see README.md
+// "Stand-ins (stubs/)"). It only hands on the card's PKCS#11 module, named by the registry setting
 // ModulePath (libopencryptoki.so.0 here), loaded through the project's own PKCS11Wrapper; all card
 // work is done by SelleMex (AGSCardP11CSPWrapper, P11CSPKeyContainerHandler) against that module.
 using System.Collections.Generic;
