@@ -758,8 +758,7 @@ namespace SelleMex
                             tmpAplt =>
                             {
                                 // Assumes every item is an AssociatedSmartCardApplets. An item that
-                                // is not would
-                                // raise NullReferenceException, which is reported as
+                                // is not would raise NullReferenceException, which is reported as
                                 // UnexpectedException.
                                 var registryAppletDefinitions = scInfo.CardFeatures.AvailableAppletDefinitions;
                                 var tmpAssociatedApplets = tmpAplt as AssociatedSmartCardApplets;
